@@ -23,11 +23,14 @@ namespace Tests
 			server = new SdServer.Server(0);
 			server.Start();
 			ManualResetEvent ready = new ManualResetEvent(false);
+			Form form = null;
+			// The thread fills a local: a static field written from another thread while this
+			// static constructor runs would wait for it to end.
 			Thread thread = new Thread(delegate()
 			{
-				ui = new Form();
-				ui.ShowInTaskbar = false;
-				IntPtr handle = ui.Handle;
+				form = new Form();
+				form.ShowInTaskbar = false;
+				IntPtr handle = form.Handle;
 				ready.Set();
 				Application.Run();
 			});
@@ -35,6 +38,7 @@ namespace Tests
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 			ready.WaitOne();
+			ui = form;
 		}
 
 		public static string Url

@@ -369,7 +369,6 @@ namespace PresenceItem
 				ScalePhoto (size, p);
 
 				i = Image.FromHbitmap (p.Hbitmap);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject (p);
 			}
 			catch (Exception)
 			{
@@ -434,8 +433,8 @@ namespace PresenceItem
 			}
 			catch (Exception)
 			{
-				// Works on a copy because ScalePhoto resizes in place and the photo is released
-				// below. Using defaultPicture directly would shrink or free the shared default.
+				// Works on a copy because ScalePhoto resizes in place. Using defaultPicture directly
+				// would shrink the shared default.
 				photo = defaultPicture.Copy (0, 0, 0, 0, PhotoCopyStyle.PhotoCopyStyleNone) as Photo;
 			}
 
@@ -443,7 +442,6 @@ namespace PresenceItem
 			
 			Image i = Image.FromHbitmap (photo.Hbitmap);
 
-			System.Runtime.InteropServices.Marshal.ReleaseComObject (photo);
 			photo = null;
 			return i;
 		}
@@ -471,7 +469,6 @@ namespace PresenceItem
 			ScalePhoto (size, photo);
 
 			Image i = Image.FromHbitmap (photo.Hbitmap);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject (photo);
 			photo = null;
 			
 			return i;
@@ -519,9 +516,6 @@ namespace PresenceItem
 			JPEG jpeg = new JPEGClass ();
 			Collabrary.Buffer buffer = jpeg.Compress (p);
 			sd [picturePath] = buffer;
-
-			System.Runtime.InteropServices.Marshal.ReleaseComObject (p);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject (jpeg);
 		}
 
 		public string Status
@@ -734,6 +728,7 @@ namespace PresenceItem
 			Map m = (this.sd [this.placeKey+"/colour"] as Map);
 			this.colour = new ColourGenerator.ColourGenerator (Color.FromArgb ((int)(m ["red"]), (int)(m ["green"]), (int)(m ["blue"])));
 
+			statusPath = this.path + "/status";
 			this.OnStatusChanged (new EventArgs ());
 			
 			separate = null;
@@ -762,7 +757,7 @@ namespace PresenceItem
 			// subscriptions raise OwnerAwarenessChanged.
 			if (!this.master)
 			{
-				this.currentUserNimbusPath = placeKey + this.CurrentUserKey + "/nimbus";
+				this.currentUserNimbusPath = placeKey + "/" + this.CurrentUserKey + "/nimbus";
 				this.currentUserNimbusSub = new Subscription ();
 				this.currentUserNimbusSub.BeginInit ();
 				this.currentUserNimbusSub.Pattern = this.currentUserNimbusPath;
@@ -816,7 +811,6 @@ namespace PresenceItem
 			// camera is still null here, so VideoConnected is true and the mode is set.
 			VideoMode = true;
 
-			statusPath = this.path + "/status";
 			this.activitySub = new Subscription ();
 			this.activitySub.BeginInit ();
 			this.activitySub.Dictionary = this.sd;
@@ -1012,6 +1006,7 @@ namespace PresenceItem
 				{
 					bigImageRequestSub.Notified -= new SubscriptionEventHandler (bigImageRequestSub_Notified);
 					StopVideo ();
+					StopBigVideo ();
 				}
 			}
 
