@@ -60,6 +60,7 @@ namespace CbModel
             ItemFactory factory = ItemFactory.GetItemFactory(this.sd,
                 this.mainModel.Owner);
             item = factory.GetExistingItem(this.key, this.mainModel.Owner);
+            item.ItemChanged += new ChangeEventHandler(item_ItemChanged);
             
             // Deletion is signalled by writing under /delete_item/ followed by the item key, so
             // every client's subscription on this path sees it.
@@ -72,26 +73,25 @@ namespace CbModel
                 new SubscriptionEventHandler(deleteSub_Notified);
             deleteSub.EndInit();
 
-            // The key must contain "/items"; the part before it is the workspace root for log
-            // paths. For example "/ws1/items/42" gives "/ws1". Without "/items" IndexOf returns -1
-            // and Substring throws.
-            string initPath = this.key.Substring(0,this.key.IndexOf("/items"));
+            // The item's own "place" entry is the root for log paths. For example an item at
+            // "/ws1/items/42" or an invitation at "/ws1/invited/7" of place "/ws1" gives "/ws1".
+            string initPath = itemMap["place"] as string;
 
             if (mainModel.isLogSD || mainModel.isEventQuestions)
             {
 
                 //setup for all the different logging paths
-                displayTooltipPath = initPath + "/" + mainModel.Owner.Key + "/tooltip_events";
+                displayTooltipPath = initPath + mainModel.Owner.Key + "/tooltip_events";
                 // Display and close share one path per user, so each entry holds only the latest
                 // event, told apart by its "open" field.
-                closeTooltipPath = initPath + "/" + mainModel.Owner.Key + "/tooltip_events";
-                displaySeparatePath = initPath + "/" +mainModel.Owner.Key + "/separate_events";
-                closeSeparatePath = initPath + "/" + mainModel.Owner.Key + "/separate_events";
+                closeTooltipPath = initPath + mainModel.Owner.Key + "/tooltip_events";
+                displaySeparatePath = initPath + mainModel.Owner.Key + "/separate_events";
+                closeSeparatePath = initPath + mainModel.Owner.Key + "/separate_events";
                 // Tile close and focus paths are shared by all users; the others include this
                 // user's key.
                 closeTilePath = initPath + "/tile_events";
                 focusChangePath = initPath + "/focus_item";
-                lockChangePath = initPath + "/" + mainModel.Owner.Key + "/lock_item";
+                lockChangePath = initPath + mainModel.Owner.Key + "/lock_item";
 
                 //this creates the tooltip entry in the shared dictionary
                 if (!sd.Contains(displayTooltipPath))

@@ -1427,9 +1427,8 @@ namespace CbModel
 
                             //Every time someone removes an item, it is detected from one of the place:  properly me and the creator of the item
                             ownerItem = tempMap["owner"] as string;
-                            // Here the key is "ownerId" with a capital I. The other handlers read
-                            // "ownerid", and the lookup has to match whatever the writer used.
-                            ownerItemKey = tempMap["ownerId"] as string;
+                            // Item.logCloseTile writes the owner's key under "ownerid".
+                            ownerItemKey = tempMap["ownerid"] as string;
                         }
 
                         // 4 All events related directly to me are related to create, close chat or close item by others. When I create a new chat, I will always see what I create.
