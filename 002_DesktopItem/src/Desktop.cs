@@ -8,8 +8,6 @@ namespace DesktopItem {
 	using System.Drawing;
 	using System.Drawing.Imaging;
 	using SideItem;
-	using SideItem.Settings;
-	using SideItem.Diagnostics;
 	using GroupLab.Networking;
 	using System.Windows.Forms;
 	using System.Runtime.InteropServices;
@@ -115,6 +113,13 @@ namespace DesktopItem {
 			key = path;
 			currrentUserKey = currentUserKey;
 			this.master = master;
+			transients = new System.Collections.ArrayList();
+			pngObj = new PNGClass();
+			hookManager = new WINDOWSHOOKERLib.HookManager();
+			hookManager.MouseDown += new WINDOWSHOOKERLib.HookMouseDownEventHandler( hookManager_MouseDown );
+			telepointer = new Telepointer();
+			UpdateTimer = new Timer();
+			UpdateTimer.Tick += new EventHandler( UpdateTimer_Tick );
 			// The item's Map must hold "owner" and "place" keys. Everything below builds its paths
 			// from them.
 			string ownerKey = ((Map)this.sd[key])["owner"] as string;
@@ -363,15 +368,6 @@ namespace DesktopItem {
 			}
 			if ( RP != null ) RP.Close();
 			if ( master && rc != null ) rc.Dispose();			
-			if ( this.imagePhoto != null )
-				Marshal.ReleaseComObject( this.imagePhoto );
-			if ( this.thumbnailPhoto != null )
-				Marshal.ReleaseComObject( this.thumbnailPhoto );
-			if ( this.bigPhoto != null )
-				Marshal.ReleaseComObject( this.bigPhoto );
-			// The photos are COM objects; their references are released explicitly rather than
-			// left for the finalizer.
-			Marshal.ReleaseComObject( this.pngObj );
 		}
 
 		public Control GetTile( int focus ) {
@@ -782,7 +778,6 @@ namespace DesktopItem {
 					Collabrary.Buffer pic = (Collabrary.Buffer)sd[bigImgPath];
 					Photo p = (Photo)pngObj.Decompress( pic );
 					size = new Size( p.Width, p.Height );
-					Marshal.ReleaseComObject( p );
 				}
 				catch ( Exception ) {
 					// Send back a default size to be drawn as. The drawing code will draw the
@@ -801,10 +796,7 @@ namespace DesktopItem {
 				// Distort is applied even when Clarity is negative, unlike GrabImage, which skips
 				// distortion in that case.
 				p.Distort( Clarity, DistortStyle );
-				// FromHbitmap copies the pixels into a managed image before the COM photo is
-				// released.
 				Image img = Image.FromHbitmap( p.Hbitmap );
-				Marshal.ReleaseComObject( p );
 				return img;
 			}
 			else {
@@ -821,7 +813,6 @@ namespace DesktopItem {
 					Photo p = use.Copy( 0, 0, use.Width, use.Height, PhotoCopyStyle.None ) as Photo;
 					ScalePhoto( size, p );
 					Image img = Image.FromHbitmap( p.Hbitmap );	
-					Marshal.ReleaseComObject( p );
 					return img;
 				}
 				else {
@@ -837,7 +828,6 @@ namespace DesktopItem {
 					Photo p = (Photo)pngObj.Decompress( pic );
 					ScalePhoto( size, p );
 					Image img = Image.FromHbitmap( p.Hbitmap );
-					Marshal.ReleaseComObject( p );
 					return img;
 				}
 				catch ( Exception ) {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using DesktopLib;
 using GroupLab.Networking;
-using GroupLab.Networking.SharedDictionary;
 
 namespace DesktopItem
 {
