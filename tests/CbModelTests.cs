@@ -327,12 +327,19 @@ namespace Tests
 			other[place] = "Old place";
 			MainModel model = Start(email, "itemsPermanent=" + itemsPermanent);
 			TestSupport.WaitFor(() => model.GetPlace(place) != null && model.GetPerson(UserKey(email)) != null, "the place and the user are known");
+			// And an item the user adds in this session, in the place joined.
+			TestSupport.OnUi(delegate { model.Owner.SubscribePlace(model.GetPlace(place)); });
+			TestSupport.WaitFor(() => model.Owner.IsSubscribed(model.GetPlace(place)), "the place is joined");
+			TestSupport.OnUi(delegate { model.GetPlace(place).CreateItem("Note"); });
+			Func<Item> added = () => model.GetPlace(place).Items.Cast<Item>().FirstOrDefault(i => !items.ContainsValue(i.Key));
+			TestSupport.WaitFor(() => added() != null, "the added item arrives");
+			string addedKey = TestSupport.OnUi(() => added().Key);
 
 			bool stopped = false;
 			TestSupport.OnUi(delegate { model.Stopped += delegate { stopped = true; }; model.Stop(); });
 			TestSupport.WaitFor(() => stopped && !other.Contains(UserKey(email) + "/online"), "the user went offline");
-			Assert.Equal(new[] { true, !itemsPermanent, false },
-				new[] { "Note", "Sticky", "Chat" }.Select(t => other.Contains("/delete_item/" + items[t])).ToArray());
+			Assert.Equal(new[] { true, !itemsPermanent, false, true },
+				new[] { "Note", "Sticky", "Chat" }.Select(t => other.Contains("/delete_item/" + items[t])).Concat(new[] { other.Contains("/delete_item/" + addedKey) }).ToArray());
 		}
 
 		[Fact]

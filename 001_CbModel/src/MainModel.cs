@@ -548,6 +548,7 @@ namespace CbModel {
             owner.Activated += new PersonEventHandler(owner_Activated);
             // Reacts if PCM user is unsubscribed from a place
             owner.UnsubscribedPlace += new PlaceEventHandler(owner_UnsubscribedPlace);
+            owner.SubscribedPlace += new PlaceEventHandler(owner_SubscribedPlace);
             // The place and people subscriptions start only after the owner activates, in
             // owner_Activated.
             owner.Activate();
@@ -635,6 +636,14 @@ namespace CbModel {
             peopleChanged.Enabled = true;
             peopleChanged.Dictionary = sd;
             peopleChanged.EndInit();
+		}
+
+		// The joined place is the active one, whose items follow the dictionary, so Stop also
+		// reaches the items made after the place arrived.
+		private void owner_SubscribedPlace(object sender, PlaceEventArgs e) {
+			if (places.Contains(e.Place.Key)) {
+				places[e.Place.Key] = e.Place;
+			}
 		}
 
 		private void owner_UnsubscribedPlace(object sender, PlaceEventArgs e) {
