@@ -138,12 +138,7 @@ namespace Sidebar
 
 		private void place_ItemRemoved(object sender, ItemEventArgs e)
 		{
-			TileFrame frame = frames[e.Item.Key] as TileFrame;
-			if (frame != null)
-			{
-				frames.Remove(e.Item.Key);
-				this.Controls.Remove(frame);
-			}
+			SidebarForm.RemoveShown(frames, e.Item.Key, this);
 		}
 
 		private void place_PeopleChanged(object sender, PersonEventArgs e)

@@ -150,12 +150,20 @@ namespace Sidebar
 
 		private void owner_UnsubscribedPlace(object sender, PlaceEventArgs e)
 		{
-			PlacePanel panel = placePanels[e.Place.Key] as PlacePanel;
-			if (panel != null)
+			RemoveShown(placePanels, e.Place.Key, joinedPanel);
+		}
+
+		/// <summary>
+		/// Takes the control shown for a key out of its container and disposes it.
+		/// </summary>
+		public static void RemoveShown(Hashtable shown, string key, Control container)
+		{
+			Control control = shown[key] as Control;
+			if (control != null)
 			{
-				placePanels.Remove(e.Place.Key);
-				joinedPanel.Controls.Remove(panel);
-				panel.Dispose();
+				shown.Remove(key);
+				container.Controls.Remove(control);
+				control.Dispose();
 			}
 		}
 
@@ -169,12 +177,7 @@ namespace Sidebar
 
 		private void owner_UninvitedPlace(object sender, PlaceEventArgs e)
 		{
-			Control tile = invitationTiles[e.Place.Key] as Control;
-			if (tile != null)
-			{
-				invitationTiles.Remove(e.Place.Key);
-				invitationsPanel.Controls.Remove(tile);
-			}
+			RemoveShown(invitationTiles, e.Place.Key, invitationsPanel);
 		}
 
 		private void SidebarForm_Closed(object sender, EventArgs e)
