@@ -38,8 +38,7 @@ namespace Sidebar
 			this.invitationsPanel = new FlowLayoutPanel();
 			this.invitationsPanel.Dock = DockStyle.Top;
 			this.invitationsPanel.FlowDirection = FlowDirection.TopDown;
-			this.invitationsPanel.AutoSize = true;
-			this.invitationsPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+			this.invitationsPanel.Height = 0;
 
 			GroupBox placesBox = new GroupBox();
 			placesBox.Text = "Places";
@@ -173,11 +172,14 @@ namespace Sidebar
 			tile.Width = invitationsPanel.ClientSize.Width;
 			invitationTiles[e.Place.Key] = tile;
 			invitationsPanel.Controls.Add(tile);
+			// Each invitation's tile is 60 high, and 66 with its margins.
+			invitationsPanel.Height = invitationTiles.Count * 66;
 		}
 
 		private void owner_UninvitedPlace(object sender, PlaceEventArgs e)
 		{
 			RemoveShown(invitationTiles, e.Place.Key, invitationsPanel);
+			invitationsPanel.Height = invitationTiles.Count * 66;
 		}
 
 		private void SidebarForm_Closed(object sender, EventArgs e)
