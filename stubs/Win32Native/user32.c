@@ -286,8 +286,9 @@ BOOL GetWindowRect(void *hwnd, RECT *rect)
 	return 1;
 }
 
-/* Ansi (here UTF-8) text: length in bytes, copy cut at a character boundary. */
-int GetWindowTextLengthA(void *hwnd)
+/* The text in UTF-8, as Mono marshals it for the default CharSet (it looks up these undecorated
+   names first): length in bytes, copy cut at a character boundary. */
+int GetWindowTextLength(void *hwnd)
 {
 	char *s = name_of(hwnd);
 	int n = s ? (int)strlen(s) : 0;
@@ -295,7 +296,7 @@ int GetWindowTextLengthA(void *hwnd)
 	return n;
 }
 
-int GetWindowTextA(void *hwnd, char *text, int max)
+int GetWindowText(void *hwnd, char *text, int max)
 {
 	char *s;
 	int n = 0;
@@ -313,74 +314,4 @@ int GetWindowTextA(void *hwnd, char *text, int max)
 	}
 	text[n] = 0;
 	return n;
-}
-
-/* Unicode text: UTF-16 code units. */
-static int utf16(const char *s, uint16_t *out, int max)
-{
-	const unsigned char *p = (const unsigned char *)s;
-	int n = 0;
-	while (*p)
-	{
-		uint32_t c = *p++;
-		int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-		c &= more ? 0x3F >> more : 0x7F;
-		for (; more && (*p & 0xC0) == 0x80; more--)
-			c = (c << 6) | (*p++ & 0x3F);
-		if (c >= 0x10000)
-		{
-			if (out && n + 2 > max)
-				break;
-			if (out)
-			{
-				out[n] = 0xD800 | ((c - 0x10000) >> 10);
-				out[n + 1] = 0xDC00 | ((c - 0x10000) & 0x3FF);
-			}
-			n += 2;
-		}
-		else
-		{
-			if (out && n + 1 > max)
-				break;
-			if (out)
-				out[n] = (uint16_t)c;
-			n++;
-		}
-	}
-	return n;
-}
-
-int GetWindowTextLengthW(void *hwnd)
-{
-	char *s = name_of(hwnd);
-	int n = s ? utf16(s, NULL, 0) : 0;
-	free(s);
-	return n;
-}
-
-int GetWindowTextW(void *hwnd, uint16_t *text, int max)
-{
-	char *s;
-	int n = 0;
-	if (!text || max <= 0)
-		return 0;
-	s = name_of(hwnd);
-	if (s)
-	{
-		n = utf16(s, text, max - 1);
-		free(s);
-	}
-	text[n] = 0;
-	return n;
-}
-
-/* Undecorated names, as Mono looks them up first for the default CharSet. */
-int GetWindowTextLength(void *hwnd)
-{
-	return GetWindowTextLengthA(hwnd);
-}
-
-int GetWindowText(void *hwnd, char *text, int max)
-{
-	return GetWindowTextA(hwnd, text, max);
 }
