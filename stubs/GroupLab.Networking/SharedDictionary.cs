@@ -73,7 +73,7 @@ namespace GroupLab.Networking
 				state = State.Connecting;
 				gen = ++generation;
 			}
-			StartThread(() => Connect(gen, 1, 0));
+			Wire.StartThread(() => Connect(gen, 1, 0), "SharedDictionary connection");
 		}
 
 		/// <summary>Disconnects (after sending the writes already made) and raises Disconnected.</summary>
@@ -470,23 +470,8 @@ namespace GroupLab.Networking
 					state = State.Connecting;
 					next = ++generation;
 				}
-				StartThread(() => Connect(next, e.RetryCount, Math.Max(0, e.RetryTimeout)));
+				Wire.StartThread(() => Connect(next, e.RetryCount, Math.Max(0, e.RetryTimeout)), "SharedDictionary connection");
 			});
-		}
-
-		private static void StartThread(ThreadStart start)
-		{
-			Thread thread = new Thread(start);
-			thread.IsBackground = true;
-			thread.Name = "SharedDictionary connection";
-			try
-			{
-				thread.Start();
-			}
-			catch (ExecutionEngineException)
-			{
-				// The runtime is shutting down.
-			}
 		}
 
 		private static object ToObject(object state)

@@ -27,6 +27,23 @@ namespace GroupLab.Networking
 
 		private static readonly Hashtable patterns = new Hashtable();
 
+		/// <summary>Starts a background thread, so no connection keeps a process alive.</summary>
+		internal static Thread StartThread(ThreadStart start, string name)
+		{
+			Thread thread = new Thread(start);
+			thread.IsBackground = true;
+			thread.Name = name;
+			try
+			{
+				thread.Start();
+			}
+			catch (ExecutionEngineException)
+			{
+				// The runtime is shutting down.
+			}
+			return thread;
+		}
+
 		internal static byte[] Payload(byte op, int seq, string path, Action<BinaryWriter> rest)
 		{
 			MemoryStream m = new MemoryStream();
@@ -149,10 +166,7 @@ namespace GroupLab.Networking
 			this.client = client;
 			client.NoDelay = true;
 			reader = new BinaryReader(client.GetStream());
-			writer = new Thread(Write);
-			writer.IsBackground = true;
-			writer.Name = "SharedDictionary writer";
-			writer.Start();
+			writer = Wire.StartThread(Write, "SharedDictionary writer");
 		}
 
 		/// <summary>Queues a payload to send (dropped once closed).</summary>

@@ -48,7 +48,7 @@ namespace SdServer
 			listener = new TcpListener(IPAddress.Loopback, Port);
 			listener.Start();
 			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			StartThread(Accept, "SdServer accept");
+			Wire.StartThread(Accept, "SdServer accept");
 		}
 
 		/// <summary>Stops listening and drops every client.</summary>
@@ -75,16 +75,8 @@ namespace SdServer
 				{
 					return;
 				}
-				StartThread(() => Serve(client), "SdServer client");
+				Wire.StartThread(() => Serve(client), "SdServer client");
 			}
-		}
-
-		private static void StartThread(ThreadStart start, string name)
-		{
-			Thread thread = new Thread(start);
-			thread.IsBackground = true;
-			thread.Name = name;
-			thread.Start();
 		}
 
 		private void Serve(TcpClient client)
