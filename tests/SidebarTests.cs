@@ -45,7 +45,7 @@ namespace Tests
 					Field<TextBox>(login, "serverNameText").Text = TestSupport.Port.ToString();
 					Field<Button>(login, "okBtn").PerformClick();
 				});
-				TestSupport.WaitFor(() => form.Visible && form.Model.Owner != null, "the user is logged in");
+				TestSupport.WaitFor(() => form.Visible && Field<MainModel>(form, "model").Owner != null, "the user is logged in");
 
 				TestSupport.OnUi(delegate
 				{

@@ -79,11 +79,6 @@ namespace Sidebar
 			this.Closed += new EventHandler(SidebarForm_Closed);
 		}
 
-		public MainModel Model
-		{
-			get { return model; }
-		}
-
 		/// <summary>
 		/// Shows the login form and, on OK, connects; the dictionary's events come through this
 		/// window, so its handle is made first.
