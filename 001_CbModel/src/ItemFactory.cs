@@ -40,9 +40,10 @@ namespace CbModel
 		{
 			this.itemTypes = new Hashtable();
 			// Plug-in libraries are read from an "items" folder under the current working
-			// directory, not the executable's folder.
+			// directory, not the executable's folder. The path is joined with the system's
+			// separator: Mono looks for a plug-in's native libraries in the folder of its path.
 			this.itemDirectory =
-				Directory.GetCurrentDirectory() + @"\items";
+				Path.Combine(Directory.GetCurrentDirectory(), "items");
 
 			this.ownerKeyToItems = new Hashtable();
 			this.startTmr = new Timer();
