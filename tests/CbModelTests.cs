@@ -302,6 +302,56 @@ namespace Tests
 			Assert.Equal(new object[] { "First question?", "Second question?", "First question?" }, DataLog(model, joined).Take(3).ToArray());
 		}
 
+		[Fact]
+		public void TimedQuestions_AfterLeavingAndRejoiningComeFromTheRejoinedPlaceAlone()
+		{
+			MainModel model = Start(Unique("ida"), "questionsbyTime=True", "_LAPSE_BTW_QUESTIONS=200");
+			Place listed = CreatePlace(model);
+			Place joined = Join(model, listed);
+			TestSupport.WaitFor(() => DataLog(model, listed).Length > 0, "a question arrived");
+			bool left = false;
+			TestSupport.OnUi(delegate
+			{
+				model.Owner.UnsubscribedPlace += delegate(object s, PlaceEventArgs e) { left |= e.Place.Key == listed.Key; };
+				model.Owner.UnsubscribePlace(joined);
+			});
+			TestSupport.WaitFor(() => left, "the user left");
+			Join(model, listed);
+			int asked = DataLog(model, listed).Length;
+			TestSupport.WaitFor(() => DataLog(model, listed).Length >= asked + 6, "six more questions arrived");
+			// One place asks, so the two questions alternate.
+			object[] after = DataLog(model, listed).Skip(asked).ToArray();
+			for (int i = 1; i < after.Length; i++)
+				Assert.NotEqual(after[i - 1], after[i]);
+		}
+
+		[Fact]
+		public void TimedQuestions_StopForAPlaceWhoseInvitationIsDeclined()
+		{
+			string ivy = UserKey(Unique("ivy"));
+			other[ivy] = "Ivy";
+			MainModel model = Start(Unique("jon"), "questionsbyTime=True", "_LAPSE_BTW_QUESTIONS=200");
+			Place place = CreatePlace(model);
+			bool uninvited = false;
+			TestSupport.OnUi(delegate { model.Owner.UninvitedPlace += delegate(object s, PlaceEventArgs e) { uninvited |= e.Place.Key == place.Key; }; });
+			Map invitation = new Map();
+			invitation["type"] = "invitation";
+			invitation["owner"] = invitation["inviter"] = ivy;
+			invitation["place"] = place.Key;
+			invitation["invitee"] = model.Owner.Key;
+			string key = place.Key + "/invited/" + Guid.NewGuid();
+			other[key] = invitation;
+			TestSupport.WaitFor(() => DataLog(model, place).Length > 0, "the invited place asks");
+
+			// As the invitation's Decline does.
+			other.Remove(key);
+			TestSupport.WaitFor(() => uninvited, "the invitation ended");
+			System.Threading.Thread.Sleep(400);
+			int asked = DataLog(model, place).Length;
+			System.Threading.Thread.Sleep(1000);
+			Assert.Equal(asked, DataLog(model, place).Length);
+		}
+
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]

@@ -41,6 +41,8 @@ namespace CbModel
 
     private Hashtable invitations; //Hashtable of invitations
 
+    private Hashtable activatedPlaces; //Hashtable of membership or invitation path => the Place activated for it
+
     // Constructor
     public Owner(SharedDictionary sd, MainModel mainModel, string email, string displayName) : base(sd,mainModel, email, displayName)
 		{}
@@ -59,6 +61,8 @@ namespace CbModel
       contactLists = new Hashtable();
 
       invitations = new Hashtable();
+
+      activatedPlaces = new Hashtable();
 
       subscriptionChangeActive = false;
 
@@ -230,20 +234,32 @@ namespace CbModel
         Place place = new Place(sd, mainModel, placeKey);
 
         if (e.Reason == SubscriptionNotification.CREATED) {
+          activatedPlaces[e.Path] = place;
           place.Activated+=new PlaceEventHandler(subscribedPlace_Activated);
           // The place is added to subscribedPlaceKeys and SubscribedPlace is raised only after the
           // Place activates, not when the member entry is created.
           place.Activate();
         }
         else if (SubscriptionNotification.DELETED == e.Reason) {
-          // On delete the key is removed and UnsubscribedPlace is raised even if the place never
-          // finished activating.
+          // On delete the key is removed and UnsubscribedPlace is raised, with the place that was
+          // activated for the entry, even if it never finished activating.
+          place = TakeActivatedPlace(e.Path, place);
           subscribedPlaceKeys.Remove(place.Key);
           PlaceEventArgs newe = new PlaceEventArgs(place);
           OnUnsubscribedPlace(newe);
         }
       }
     }
+    /// <summary>
+    /// The place activated for a membership or invitation entry, taken off the list; the fresh
+    /// place when none was activated for it.
+    /// </summary>
+    private Place TakeActivatedPlace(string path, Place fresh) {
+      Place place = activatedPlaces[path] as Place;
+      activatedPlaces.Remove(path);
+      return place != null ? place : fresh;
+    }
+
     private void subscribedPlace_Activated(object sender, PlaceEventArgs e) {
       // A place can have several member entries pointing at this Owner, because SubscribePlace
       // adds a new Guid entry each time. This check raises SubscribedPlace only once per place
@@ -345,6 +361,7 @@ namespace CbModel
           // entry for the same place and invitee would therefore fail here.
           invitations.Add(place.Key, invitationItem);
 
+          activatedPlaces[e.Path] = place;
           place.Activated+=new PlaceEventHandler(invitedPlace_Activated);
           place.Activate();
         }
@@ -352,6 +369,9 @@ namespace CbModel
           // Removing by place key drops the invitation for the place regardless of which invited
           // entry was deleted.
           invitations.Remove(place.Key);
+          // The place activated for the invitation stops, with its question timers.
+          place = TakeActivatedPlace(e.Path, place);
+          place.DeActivate();
           PlaceEventArgs newe = new PlaceEventArgs(place);
           OnUninvitedPlace(newe);
         }
