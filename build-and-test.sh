@@ -5,12 +5,14 @@ set -uo pipefail
 cd "$(dirname "$0")"
 dotnet build Sidebar.sln -nologo -v q || exit 1
 
-# Xvfb picks a free display number and writes it to the file.
+# Xvfb picks a free display number and writes it to the file once it accepts connections (its
+# first start on a new machine can take a while); -noreset keeps it up between clients.
 displayfile=$(mktemp)
-Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp 3>"$displayfile" >/dev/null 2>&1 &
+Xvfb -displayfd 3 -noreset -screen 0 1280x1024x24 -nolisten tcp 3>"$displayfile" >/dev/null 2>&1 &
 xvfb=$!
 trap 'kill $xvfb 2>/dev/null' EXIT
-for i in $(seq 50); do [ -s "$displayfile" ] && break; sleep 0.2; done
+for i in $(seq 300); do [ -s "$displayfile" ] && break; kill -0 $xvfb 2>/dev/null || break; sleep 0.2; done
+[ -s "$displayfile" ] || { echo "Xvfb did not start"; echo "0 passed, 1 failed"; exit 1; }
 display=:$(head -1 "$displayfile")
 
 mkdir -p tests/results

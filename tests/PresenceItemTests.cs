@@ -22,7 +22,8 @@ namespace Tests
 	/// </summary>
 	public class PresenceItemTests : IDisposable
 	{
-		private const string registryRoot = @"Software\VB and VBA Program Settings\PritavikCommunityBar\UserProperties";
+		// The presence item's own key in the registry.
+		private static readonly string registryRoot = (string)typeof(Presence).GetField("registryRoot", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 		private static readonly Size transientSize = new Size(150, 150);
 
 		private readonly List<SharedDictionary> sds = new List<SharedDictionary>();

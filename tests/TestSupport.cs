@@ -24,20 +24,32 @@ namespace Tests
 			server.Start();
 			ManualResetEvent ready = new ManualResetEvent(false);
 			Form form = null;
-			// The thread fills a local: a static field written from another thread while this
-			// static constructor runs would wait for it to end.
+			Exception failure = null;
+			// The thread fills locals: a static field written from another thread while this
+			// static constructor runs would wait for it to end. A thread that cannot make its
+			// window (no display) ends at once, and so does every test.
 			Thread thread = new Thread(delegate()
 			{
-				form = new Form();
-				form.ShowInTaskbar = false;
-				IntPtr handle = form.Handle;
+				try
+				{
+					form = new Form();
+					form.ShowInTaskbar = false;
+					IntPtr handle = form.Handle;
+				}
+				catch (Exception e)
+				{
+					failure = e;
+				}
 				ready.Set();
-				Application.Run();
+				if (failure == null)
+					Application.Run();
 			});
 			thread.IsBackground = true;
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 			ready.WaitOne();
+			if (failure != null)
+				throw new InvalidOperationException("The tests' UI thread could not start: " + failure.Message, failure);
 			ui = form;
 		}
 
