@@ -134,8 +134,23 @@ namespace Tests
 			Assert.Contains("Olive Owner did not give you permission", Answer("Remote Pointing", DialogResult.OK));
 			Assert.Null(TestSupport.OnUi(() => viewer.RP));
 
-			GrantPointing();
+			// A second viewer asks while the first request waits: each answer reaches only the viewer it is for.
+			SharedDictionary otherSd = TestSupport.Connect();
+			string otherKey = "/users/`other" + Guid.NewGuid() + "`";
+			otherSd[otherKey] = "Wendy Watcher";
+			Desktop other = TestSupport.OnUi(() => new Desktop());
+			TestSupport.OnUi(() => other.StartItem(otherSd, itemKey, false, otherKey));
+			TestSupport.OnUi(() => viewer.StartRemotePointing());
+			TestSupport.WaitFor(() => Application.OpenForms.Cast<Form>().Any(f => f.Modal && f.Text == "Request for Remote Pointing"), "the first request is asked");
+			TestSupport.OnUi(() => other.StartRemotePointing());
+			Answer("Request for Remote Pointing", DialogResult.No, "Wendy Watcher");
+			Assert.Contains("Olive Owner did not give you permission", Answer("Remote Pointing", DialogResult.OK));
+			Answer("Request for Remote Pointing", DialogResult.Yes, "Victor Viewer");
+			TestSupport.WaitFor(() => viewer.RP != null && viewer.RP.Visible, "the remote pointing window opens");
 			TestSupport.WaitFor(() => owner.RP_Telepointer.TelepointerName == "Victor Viewer", "the owner's telepointer bears the viewer's name");
+			Assert.Null(TestSupport.OnUi(() => other.RP));
+			TestSupport.OnUi(() => other.StopItem());
+			otherSd.Close();
 		}
 
 		[Fact]
@@ -179,18 +194,48 @@ namespace Tests
 			Assert.Equal("Victor Viewer", message["sender"]);
 			TestSupport.WaitFor(() => viewer.RP.Controls.OfType<RichTextBox>().Any(b => b.ReadOnly && b.Text.Contains("look here")), "the viewer's log shows it");
 
-			// The viewer presses on the picture: a marker there, the telepointer on the owner's screen.
-			TestSupport.OnUi(() =>
-			{
-				PictureBox picture = viewer.RP.Controls.OfType<PictureBox>().Single();
-				typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
-					.Invoke(picture, new object[] { new MouseEventArgs(MouseButtons.Left, 1, picture.Image.Width / 2, picture.Image.Height / 2, 0) });
-			});
+			// The viewer presses past the image's right edge: nothing is sent. Then on the picture: a
+			// marker there, the telepointer on the owner's screen.
+			PictureBox picture = TestSupport.OnUi(() => viewer.RP.Controls.OfType<PictureBox>().Single());
+			Size shown = TestSupport.OnUi(() => picture.Image.Size);
+			Action<int, int> press = (x, y) => TestSupport.OnUi(() => typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(picture, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) }));
+			press(shown.Width + 5, shown.Height / 2);
+			Assert.Null(TestSupport.OnUi(() => viewerSd[itemKey + "/desktoppointing"]));
+			press(shown.Width / 2, shown.Height / 2);
 			TestSupport.WaitFor(() => owner.RemoteActivityOccurring() && owner.RP_Telepointer.Visible, "the owner sees the pointing");
 
 			TestSupport.OnUi(() => owner.KillRemoteActivity());
 			Assert.Contains("Olive Owner has stopped remote activity", Answer("Stop Remote Activity", DialogResult.OK));
 			TestSupport.WaitFor(() => viewer.RP == null && !owner.RemoteActivityOccurring() && !owner.RP_Telepointer.Visible, "the pointing ends");
+
+			// Later images no longer reach the closed window.
+			Image last = TestSupport.OnUi(() => picture.Image);
+			int changes = 0;
+			TestSupport.OnUi(() => viewer.ImageChanged += delegate { changes++; });
+			TestSupport.OnUi(() => owner.UpdateImage());
+			TestSupport.WaitFor(() => changes > 0, "the viewer hears of the update");
+			Assert.Same(last, TestSupport.OnUi(() => picture.Image));
+		}
+
+		[Fact]
+		public void StoppedItemsHearNoMoreOfTheDictionary()
+		{
+			// The owner stops: a later request for the big image publishes nothing.
+			TestSupport.OnUi(() => owner.StopItem());
+			TestSupport.OnUi(() => viewer.RequestBigImage());
+			TestSupport.WaitFor(() => 1.Equals(ownerSd[itemKey + "/desktoprequestbig"]), "the request reaches the owner");
+			Assert.Null(TestSupport.OnUi(() => ownerSd[itemKey + "/desktopbig"]));
+
+			// The viewer stops while its transient shows, which goes afterwards; a later status raises nothing.
+			int changes = 0;
+			Control transient = TestSupport.OnUi(() => viewer.GetTransientFocus(new Size(128, 128)));
+			TestSupport.OnUi(() => viewer.ItemChanged += delegate { changes++; });
+			TestSupport.OnUi(() => viewer.StopItem());
+			TestSupport.OnUi(() => transient.Dispose());
+			ownerSd[itemKey + "/idlestatus"] = true;
+			TestSupport.WaitFor(() => true.Equals(viewerSd[itemKey + "/idlestatus"]), "the status reaches the viewer");
+			Assert.Equal(0, changes);
 		}
 
 		/// <summary>
@@ -215,20 +260,25 @@ namespace Tests
 		/// <summary>
 		/// Answers the message box of that caption, once it shows, and returns its text.
 		/// </summary>
-		private static string Answer(string caption, DialogResult result)
+		private static string Answer(string caption, DialogResult result, string about = "")
 		{
 			Form box = null;
-			TestSupport.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && f.Text == caption)) != null, "a message box \"" + caption + "\"");
+			TestSupport.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && f.Text == caption && BoxText(f).Contains(about))) != null, "a message box \"" + caption + "\"");
 			string answer = TestSupport.OnUi(() =>
 			{
-				// Mono's message box form keeps its text in this field.
-				string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+				string text = BoxText(box);
 				box.DialogResult = result;
 				return text;
 			});
 			// Mono leaves the modal loop only at a later message; then the box is no longer modal.
 			TestSupport.WaitFor(() => !box.Modal, "the message box \"" + caption + "\" closes");
 			return answer;
+		}
+
+		private static string BoxText(Form box)
+		{
+			// Mono's message box form keeps its text in this field.
+			return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
 		}
 	}
 }

@@ -341,16 +341,27 @@ namespace DesktopItem {
 		public void StopItem() {
 			// The hook is stopped for both roles, so hookManager must exist for viewers too.
 			StopWindowsMouseHook();
+			// A new delegate with the same target and method removes the original subscription,
+			// because delegates compare by target and method. Every handler goes, so no later
+			// notification reaches the disposed tile.
+			maxZoomPercentSub.Notified -= new SubscriptionEventHandler( maxZoomPercentSub_Notified );
+			updateRateSub.Notified -= new SubscriptionEventHandler( updateRateSub_Notified );
+			chatItemSub.Notified -= new SubscriptionEventHandler( chatItemSub_Notified );
+			statusSub.Notified -= new SubscriptionEventHandler( statusSub_Notified );
 			if ( !master ) {
-				// A new delegate with the same target and method removes the original
-				// subscription, because delegates compare by target and method.
 				thumbnailSub.Notified -= new SubscriptionEventHandler( thumbnailSub_Notified );				
 				lastUpdatedSub.Notified -= new SubscriptionEventHandler( lastUpdatedSub_Notified );
 				grantedSub.Notified -= new SubscriptionEventHandler( grantedSub_Notified );				
 				masterOffSub.Notified -= new SubscriptionEventHandler( masterOffSub_Notified );								
+				imgErrMsgSub.Notified -= new SubscriptionEventHandler( imgErrMsgSub_Notified );
+				autoUpdateSub.Notified -= new SubscriptionEventHandler( autoUpdateSub_Notified );
+				stopRemoteSub.Notified -= new SubscriptionEventHandler( stopRemoteSub_Notified );
 			}
 			else {
 				permissionSub.Notified -= new SubscriptionEventHandler( permissionSub_Notified );
+				bigImgRequestSub.Notified -= new SubscriptionEventHandler( bigImgRequestSub_Notified );
+				pointingSub.Notified -= new SubscriptionEventHandler( pointingSub_Notified );
+				pointerSub.Notified -= new SubscriptionEventHandler( pointerSub_Notified );
 				UpdateTimer.Stop();
                 idle.InputIdle -= new EventHandler( idle_InputIdle );
                 idle.InputActive -= new EventHandler( idle_InputActive );
@@ -444,8 +455,9 @@ namespace DesktopItem {
 
 		private void t_Disposed( object sender, EventArgs e ) {
 			// Assigning to sender only clears the local parameter. The list removal above is what
-			// drops the reference.
-			transients.Remove( sender );
+			// drops the reference. A transient disposed after StopItem finds no list.
+			if ( transients != null )
+				transients.Remove( sender );
 			sender = null;				
 		}
 		
@@ -793,9 +805,9 @@ namespace DesktopItem {
 				Photo use = big ? imagePhoto : thumbnailPhoto;
 				Photo p = use.Copy( 0, 0, use.Width, use.Height, PhotoCopyStyle.None ) as Photo;
 				ScalePhoto( size, p );
-				// Distort is applied even when Clarity is negative, unlike GrabImage, which skips
-				// distortion in that case.
-				p.Distort( Clarity, DistortStyle );
+				// As in GrabImage, a negative Clarity means no distortion.
+				if ( Clarity >= 0 )
+					p.Distort( Clarity, DistortStyle );
 				Image img = Image.FromHbitmap( p.Hbitmap );
 				return img;
 			}
@@ -1283,10 +1295,9 @@ namespace DesktopItem {
 			}
 			else {
 				if ( RP == null ) {
-					// Writing the current user's name asks the owner. The reply arrives through
-					// grantedSub_Notified, which acts only while waitingForPermission is set, so
-					// viewers that did not ask ignore it.
-					sd[permissionPath] = CurrentName;
+					// Writing the current user's key asks the owner. The reply names the requester,
+					// and grantedSub_Notified acts only on the reply to this viewer's own request.
+					sd[permissionPath] = currrentUserKey;
 					waitingForPermission = true;
 				}
 			}
@@ -1306,9 +1317,12 @@ namespace DesktopItem {
 		/// Fires when someone asks for permission.
 		/// </summary>
 		private void permissionSub_Notified( object sender, SubscriptionEventArgs e ) {			
-			DialogResult dr = MessageBox.Show( "Do you give " + e.Value + " permission to point at your desktop?", "Request for Remote Pointing", MessageBoxButtons.YesNo );
-			// The shared answer is a plain bool. Every waiting viewer receives it.
-			sd[grantedPath] = ( (Enum)dr ).Equals( DialogResult.Yes );														
+			DialogResult dr = MessageBox.Show( "Do you give " + sd[(string)e.Value] + " permission to point at your desktop?", "Request for Remote Pointing", MessageBoxButtons.YesNo );
+			// Every viewer receives the shared answer; it names the requester it is for.
+			Map answer = new Map();
+			answer["requester"] = e.Value;
+			answer["granted"] = ( (Enum)dr ).Equals( DialogResult.Yes );
+			sd[grantedPath] = answer;
 		}
 
 		/// <summary>
@@ -1316,8 +1330,9 @@ namespace DesktopItem {
 		/// </summary>
 		private void grantedSub_Notified( object sender, SubscriptionEventArgs e ) {						
 			if ( e.Reason != SubscriptionNotification.Removed ) {
-				bool granted = (bool)e.Value;																
-				if ( waitingForPermission ) {
+				Map answer = (Map)e.Value;
+				bool granted = (bool)answer["granted"];																
+				if ( waitingForPermission && currrentUserKey.Equals( answer["requester"] ) ) {
 					if ( granted ) {
 						RP = new RemotePointing( this );
 						RP.Closed += new EventHandler( rp_Closed );

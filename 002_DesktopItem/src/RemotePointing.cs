@@ -79,6 +79,7 @@ namespace DesktopItem
                 {
                     components.Dispose();
                 }
+                this.desktop.ImageChanged -= new EventHandler(desktop_ImageChanged);
             }
             base.Dispose(disposing);
         }
@@ -290,7 +291,7 @@ namespace DesktopItem
 
         private bool MouseInBounds(int x, int y)
         {
-            return (x >= 0 && y >= 0 && x <= this.pictureBox1.Image.Width + this.pictureBox1.Location.X && y <= this.pictureBox1.Image.Height); 
+            return (x >= 0 && y >= 0 && x <= this.pictureBox1.Image.Width && y <= this.pictureBox1.Image.Height); 
         }
 
         private void desktop_ImageChanged(object sender, EventArgs e)
