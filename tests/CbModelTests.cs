@@ -26,6 +26,7 @@ namespace Tests
 		private readonly List<MainModel> models = new List<MainModel>();
 		private readonly List<string> placeKeys = new List<string>();
 		private readonly SharedDictionary other;
+		private int port = TestSupport.Port;
 
 		public CbModelTests()
 		{
@@ -69,7 +70,7 @@ namespace Tests
 				MainModel m = new MainModel();
 				m.SynchronizingObject = TestSupport.Ui;
 				m.Started += delegate { started = true; };
-				m.Start(email.Substring(0, 3), email, "127.0.0.1", TestSupport.Port.ToString());
+				m.Start(email.Substring(0, 3), email, "127.0.0.1", port.ToString());
 				return m;
 			});
 			models.Add(model);
@@ -115,6 +116,21 @@ namespace Tests
 			return item;
 		}
 
+		/// <summary>
+		/// An invitation to the place as the invite form writes it; returns its key.
+		/// </summary>
+		private string Invite(Place place, string inviter, string invitee)
+		{
+			Map invitation = new Map();
+			invitation["type"] = "invitation";
+			invitation["owner"] = invitation["inviter"] = inviter;
+			invitation["place"] = place.Key;
+			invitation["invitee"] = invitee;
+			string key = place.Key + "/invited/" + Guid.NewGuid();
+			other[key] = invitation;
+			return key;
+		}
+
 		private object[] DataLog(MainModel model, Place place)
 		{
 			string datalog = other[place.Key + "/datalogid"] as string;
@@ -141,6 +157,42 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Start_AgainAfterStopRetriesAnUnexpectedDrop()
+		{
+			// A server of the test's own, which it can drop.
+			SdServer.Server server = new SdServer.Server(0);
+			server.Start();
+			port = server.Port;
+			string email = Unique("lee");
+			MainModel model = Start(email);
+			try
+			{
+				int starts = 0;
+				bool stopped = false;
+				TestSupport.OnUi(delegate
+				{
+					model.Started += delegate { starts++; };
+					model.Stopped += delegate { stopped = true; };
+					model.Stop();
+				});
+				TestSupport.WaitFor(() => stopped, "the model stopped");
+				TestSupport.OnUi(delegate { model.Start("lee", email, "127.0.0.1", port.ToString()); });
+				TestSupport.WaitFor(() => starts == 1, "the model started again");
+
+				// The connection drops, and the server is back on its port before the retry.
+				server.Stop();
+				server = new SdServer.Server(port);
+				server.Start();
+				TestSupport.WaitFor(() => starts == 2, "the model reconnected", 10000);
+			}
+			finally
+			{
+				TestSupport.OnUi(delegate { model.Stop(); });
+				server.Stop();
+			}
+		}
+
+		[Fact]
 		public void CreatePlace_ArrivesWithColourAndChatAndPeopleAreTracked()
 		{
 			MainModel model = Start(Unique("bea"));
@@ -153,6 +205,16 @@ namespace Tests
 			Assert.NotNull(TestSupport.OnUi(() => place.Colour));
 			Assert.Equal(new[] { "Chat" }, TestSupport.OnUi(() => place.Items.Cast<Item>().Select(i => i.Type).ToArray()));
 			TestSupport.WaitFor(() => model.GetPerson(bob) != null && model.GetPerson(bob).Status == "Online", "Bob is tracked");
+
+			Person tracked = model.GetPerson(bob);
+			bool renamed = false;
+			TestSupport.OnUi(delegate { tracked.NameChanged += delegate { renamed = true; }; });
+			other[bob] = "Bobby";
+			TestSupport.WaitFor(() => renamed && tracked.DisplayName == "Bobby", "Bob's new name is told");
+			// Equal as == has it: a key that differs only in case is Bob, Bob's key itself is no person.
+			Person upper = new Person(other, model, bob.ToUpper());
+			Assert.True(tracked.Equals(upper) && tracked.GetHashCode() == upper.GetHashCode());
+			Assert.False(tracked.Equals(bob) || model.Owner.Equals(model.Owner.Key) || place.Equals(place.Key));
 		}
 
 		[Fact]
@@ -194,6 +256,8 @@ namespace Tests
 		[Fact]
 		public void Delete_RemovesAnItemOfAnUnknownTypeEverywhere()
 		{
+			// A native library in the items folder is no plug-in and is passed over.
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libuser32.so"), Path.Combine(dir, "items", "user32.dll"));
 			MainModel model = Start(Unique("dan"));
 			Place joined = Join(model, CreatePlace(model));
 			Item note = AddItem(joined, "Note");
@@ -265,6 +329,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Invitation_ASecondInvitationToTheSamePlaceArrivesToo()
+		{
+			MainModel model = Start(Unique("kim"));
+			Place place = CreatePlace(model);
+			int invited = 0;
+			TestSupport.OnUi(delegate { model.Owner.InvitedPlace += delegate(object s, PlaceEventArgs e) { invited += e.Place.Key == place.Key ? 1 : 0; }; });
+			// Two people invite the user to the place at the same time.
+			string[] keys = new string[2];
+			for (int i = 0; i < keys.Length; i++)
+			{
+				string inviter = UserKey(Unique("ivy"));
+				other[inviter] = "Ivy";
+				keys[i] = Invite(place, inviter, model.Owner.Key);
+			}
+			TestSupport.WaitFor(() => invited == 2, "both invitations arrived");
+			Assert.Equal(keys[1], TestSupport.OnUi(() => model.Owner.Invitation(place).Key));
+		}
+
+		[Fact]
 		public void EventQuestion_ALoggedSeparateWindowPutsAQuestionIntoTheDataLog()
 		{
 			MainModel model = Start(Unique("fay"), "questionsbyEvent=True", "_LAPSE_BTW_EVENT_QUESTION=200");
@@ -303,6 +386,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TimedQuestions_NoneFromAFileWithoutQuestions()
+		{
+			File.WriteAllText("questions.txt", "not a question\n");
+			MainModel model = Start(Unique("max"), "questionsbyTime=True", "_LAPSE_BTW_QUESTIONS=200");
+			Place joined = Join(model, CreatePlace(model));
+			// The lapse passes thrice with nothing asked, and the place goes on working.
+			System.Threading.Thread.Sleep(600);
+			Assert.Empty(DataLog(model, joined));
+			AddItem(joined, "Note");
+		}
+
+		[Fact]
 		public void TimedQuestions_AfterLeavingAndRejoiningComeFromTheRejoinedPlaceAlone()
 		{
 			MainModel model = Start(Unique("ida"), "questionsbyTime=True", "_LAPSE_BTW_QUESTIONS=200");
@@ -334,13 +429,7 @@ namespace Tests
 			Place place = CreatePlace(model);
 			bool uninvited = false;
 			TestSupport.OnUi(delegate { model.Owner.UninvitedPlace += delegate(object s, PlaceEventArgs e) { uninvited |= e.Place.Key == place.Key; }; });
-			Map invitation = new Map();
-			invitation["type"] = "invitation";
-			invitation["owner"] = invitation["inviter"] = ivy;
-			invitation["place"] = place.Key;
-			invitation["invitee"] = model.Owner.Key;
-			string key = place.Key + "/invited/" + Guid.NewGuid();
-			other[key] = invitation;
+			string key = Invite(place, ivy, model.Owner.Key);
 			TestSupport.WaitFor(() => DataLog(model, place).Length > 0, "the invited place asks");
 
 			// As the invitation's Decline does.
@@ -400,8 +489,7 @@ namespace Tests
 			Assert.Equal(new object[] { true, true, false, false, false, 3600000, 60000 },
 				new object[] { model.isDirectQuestions, model.isItemsPermanent, model.isTimeQuestions, model.isEventQuestions, model.isLogSD, model.getLapseBtwQuestions, model.getLapseBtwEventQuestion });
 
-			// The shipped CB.ini holds every key at the code's defaults. (A model keeps its CB.ini
-			// open, so each model here reads its own folder.)
+			// The shipped CB.ini holds every key at the code's defaults.
 			Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(dir, "shipped")).FullName;
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CB.ini"), "CB.ini");
 			model = new MainModel();

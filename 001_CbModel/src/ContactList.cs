@@ -140,13 +140,14 @@ namespace CbModel
 			string partialKey = e.Path;
 			string contactKey = partialKey.Substring(userKeyOffset);
 
-			Person p = new Person(sd, mainModel, contactKey);
+			// A listed contact is the person activated when it was added; only a new one is made.
+			Person p = contacts.Contains(contactKey) ? (Person)contacts[contactKey] : new Person(sd, mainModel, contactKey);
 			PersonEventArgs args = new PersonEventArgs(p);
-			p.Activate();
-			p.StatusChanged += new PersonEventHandler(contact_StatusChanged);
 
 			if ( e.Reason == SubscriptionNotification.Added )
 			{
+				p.Activate();
+				p.StatusChanged += new PersonEventHandler(contact_StatusChanged);
 				// Hashtable.Add throws if the same contact key is already present, so a repeated
 				// Added notification for one contact fails here.
 				contacts.Add(contactKey, p);
@@ -154,6 +155,9 @@ namespace CbModel
 			}
 			else if ( SubscriptionNotification.Removed == e.Reason )
 			{
+				// The removed contact is no longer watched.
+				p.StatusChanged -= new PersonEventHandler(contact_StatusChanged);
+				p.DeActivate();
 				contacts.Remove(contactKey);
 				OnContactRemoved(args);
 			}
@@ -195,8 +199,7 @@ namespace CbModel
 			if ( Object.ReferenceEquals(b, null) )
 				return true;
 
-			// Keys compare case-insensitively here, while GetHashCode and Equals use the
-			// case-sensitive key hash.
+			// Keys compare case-insensitively here, and so do Equals and GetHashCode.
 			return 0 != String.Compare(a.Key, b.Key, true);
 		}
 
@@ -218,13 +221,13 @@ namespace CbModel
 
 		public override bool Equals(object obj)
 		{
-			// Equality is by hash of the key only; obj must not be null.
-			return this.GetHashCode() == obj.GetHashCode();
+			// Equal as == has it: another list whose key differs at most in letter case.
+			return this == obj as ContactList;
 		}
 
 		public override int GetHashCode()
 		{
-			return Key.GetHashCode();
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key);
 		}
 
 		private void contact_StatusChanged(object sender, PersonEventArgs e)

@@ -191,12 +191,13 @@ namespace CbModel
 
 		public override bool Equals(object obj)
 		{
-			return this.GetHashCode() == obj.GetHashCode();
+			// Equal as == has it: another item whose key differs at most in letter case.
+			return this == obj as Item;
 		}
 
 		public override int GetHashCode()
 		{
-			return Key.GetHashCode();
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key);
 		}
         
         public void SeparateItem()
@@ -351,6 +352,9 @@ namespace CbModel
 				// it stays until the master's removal has landed.
 				if ( !sd.Contains(this.Key+"*") )
 				    sd.Remove(deletePath);
+
+				// The item is gone, and so is the need to hear of its deletion.
+				deleteSub.Enabled = false;
 			}
 		}
 

@@ -114,7 +114,7 @@ namespace CbModel
 			}
 			else
 			{
-				StartTimeCheckOwner(ownerKey, key, item);
+				StartTimeCheckOwner(ownerKey, key, item, master);
 				if ( !startTmr.Enabled )
 					startTmr.Enabled = true;
 			}
@@ -123,7 +123,7 @@ namespace CbModel
 		}
 
 		private void StartTimeCheckOwner(string ownerKey, string key,
-			IItem item)
+			IItem item, bool master)
 		{
 			ArrayList itemInfos;
 			if ( ownerKeyToItems.Contains(ownerKey) )
@@ -137,6 +137,7 @@ namespace CbModel
 			Map itemInfo = new Map();
 			itemInfo["item"] = item;
 			itemInfo["path"] = key;
+			itemInfo["master"] = master;
 			itemInfos.Add(itemInfo);
 
 			ownerKeyToItems[ownerKey] = itemInfos;
@@ -158,9 +159,8 @@ namespace CbModel
 					{
 						string key = itemInfo["path"] as string;
 						IItem item = itemInfo["item"] as IItem;
-                        // Deferred items always start as non-master, whatever master was passed to
-                        // MakeItem.
-                        item.StartItem(sd, key, false, this.owner.Key);
+                        // Deferred items start with the master flag that was passed to MakeItem.
+                        item.StartItem(sd, key, (bool)itemInfo["master"], this.owner.Key);
 					}
 				}
 			}
@@ -232,6 +232,10 @@ namespace CbModel
 					}
 				}
 				catch (ReflectionTypeLoadException)
+				{
+				}
+				// A native library in the folder is no plug-in and is passed over.
+				catch (BadImageFormatException)
 				{
 				}
 			}

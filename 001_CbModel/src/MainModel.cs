@@ -126,8 +126,7 @@ namespace CbModel {
             string value, key, line;
             Hashtable tablevars=new Hashtable();
             // The reader is opened outside the try, so a missing or locked CB.ini throws from the
-            // constructor instead of leaving the defaults in place; the reader is never closed
-            // here.
+            // constructor instead of leaving the defaults in place; the reader is closed once read.
             System.IO.StreamReader streaminifile=new System.IO.StreamReader(this.iniFilename);
             
             try{
@@ -146,6 +145,7 @@ namespace CbModel {
             } catch(Exception){
 
             }
+            streaminifile.Close();
             
             // Check if display questions by time
             if(tablevars.Contains("questionsbyTime")){
@@ -472,6 +472,8 @@ namespace CbModel {
         // Overload of Start to connect to a given shared dictionary server.
         // The server name structure is tcp://machinename:servername 
 		public void Start(string ownerName, string ownerEmail, string serverMachine, string serverName) {
+            // Controlling the Experiment is starting, so a later drop is retried again
+            deliberateStop = false;
 
 			this.ownerName = ownerName;
 			this.ownerEmail = ownerEmail;

@@ -82,13 +82,13 @@ namespace CbModel
     }
 
     /// <summary>
-    /// Equality compares hash codes, which come from Key. obj must not be null.
+    /// Equal as == has it: a person whose key differs at most in letter case.
     /// </summary>
     public override bool Equals(object obj) {
-      return GetHashCode() == obj.GetHashCode();
+      return this == obj as Person;
     }
     public override int GetHashCode() {
-      return Key.GetHashCode();
+      return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key);
     }
     public override void Activate() {
       base.Activate();
@@ -145,9 +145,16 @@ namespace CbModel
       base.DeActivate();
       //Disable subscriptions
       subscriptionChangeActive = false;
-      // Only the membership subscription is disabled here. The invitation, contact list and
-      // default presence subscriptions stay enabled.
+      invitationChangeActive = false;
       subscriptionChange.Enabled = false;
+      invitationChange.Enabled = false;
+      // The contact list and default presence subscriptions exist only in contacts mode.
+      if (mainModel.ContactsMode) {
+        contactListChangeActive = false;
+        defaultPresenceActive = false;
+        contactListChange.Enabled = false;
+        defaultPresence.Enabled = false;
+      }
     }
 
     public void SubscribePlace(Place place) {
@@ -357,9 +364,8 @@ namespace CbModel
 
         if (e.Reason == SubscriptionNotification.CREATED) {
           Item invitationItem = new Item(sd, mainModel, e.Path);
-          // Hashtable.Add throws if this place already holds an invitation. A second invitation
-          // entry for the same place and invitee would therefore fail here.
-          invitations.Add(place.Key, invitationItem);
+          // A second invitation entry for the same place and invitee takes the place of the first.
+          invitations[place.Key] = invitationItem;
 
           activatedPlaces[e.Path] = place;
           place.Activated+=new PlaceEventHandler(invitedPlace_Activated);

@@ -132,14 +132,13 @@ namespace CbModel {
 			if (Object.ReferenceEquals(null, obj)) {
 				return false;
 			} else {
-				// Equality here uses hash codes only, so two different keys with the same hash
-				// count as equal, and the comparison is case-sensitive, unlike ==.
-				return GetHashCode() == obj.GetHashCode();
+				// Equal as == has it: another person whose key differs at most in letter case.
+				return this == obj as Person;
 			}
 		}
 
 		public override int GetHashCode() {
-			return Key.GetHashCode();
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key);
 		}
 
 		/// <summary>
@@ -150,6 +149,7 @@ namespace CbModel {
 			nameChange = new Subscription();
 			nameChange.BeginInit();
 			nameChange.SubscriptionChanged += new SubscriptionChangedEventHandler(nameChange_SubscriptionChanged);
+			nameChange.Notified += new SubscriptionEventHandler(nameChange_Notified);
 			nameChange.Pattern = key;
 			nameChange.Enabled = true;
 			nameChange.Dictionary = sd;
@@ -187,9 +187,16 @@ namespace CbModel {
 		/// </summary>
 		public virtual void DeActivate() {
 			nameChangeActive = false;
-			// Only the name subscription is turned off; status, contact and presence stay active,
-			// and Active becomes false.
+			statusChangeActive = false;
 			nameChange.Enabled = false;
+			statusChange.Enabled = false;
+			// The contact and presence subscriptions exist only in contacts mode.
+			if (mainModel.ContactsMode) {
+				ownerContactActive = false;
+				presenceActive = false;
+				ownerContact.Enabled = false;
+				presence.Enabled = false;
+			}
 		}
 
 		/// <summary>

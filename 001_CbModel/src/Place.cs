@@ -227,7 +227,9 @@ namespace CbModel
                 // thread. An interval of 0 throws.
                 promptingTmr.Interval = mainModel.getLapseBtwQuestions;
                 promptingTmr.Tick += new EventHandler(promptingTmr_Tick);
-                promptingTmr.Start();
+                // With no question in the file there is nothing to ask, and the timer stays off.
+                if (aQuestions.Count > 0)
+                    promptingTmr.Start();
             }
 
             if (mainModel.isEventQuestions == true)
@@ -412,7 +414,7 @@ namespace CbModel
 
         /// <summary>
         /// Cycles through the questions loaded from file and starts over at the beginning after the
-        /// last one. With an empty list, MoveNext fails again after Reset and Current throws.
+        /// last one. The timer that calls it runs only when the list holds a question.
         /// </summary>
         private string nextQuestion()
         {
@@ -445,10 +447,10 @@ namespace CbModel
             Map temp = new Map();
             temp["datalog"] = question;
             temp["sender"] = mainModel.getExperimenter;
-            // If no "/datalogid" entry exists yet, datalog is null, and the path is then built
-            // from an empty prefix.
+            // If no "/datalogid" entry exists yet, there is no datalog and the question is dropped.
             string datalog = sd[key + "/datalogid"] as string;
-            sd[datalog + this.mainModel.Owner.Key + "/datalogs#-0"] = temp;
+            if (datalog != null)
+                sd[datalog + this.mainModel.Owner.Key + "/datalogs#-0"] = temp;
 
         }
 
@@ -463,7 +465,7 @@ namespace CbModel
             //Setup reading from datalog.txt file
             string filename = this.mainModel.filename;
             // The StreamReader is opened outside the try, so a missing or unreadable file throws
-            // out of Activate. It is never disposed in this method.
+            // out of Activate. It is closed once read.
             StreamReader oFile = new StreamReader(filename);
 
             string line;
@@ -487,6 +489,7 @@ namespace CbModel
             catch (Exception e)
             {
             }
+            oFile.Close();
         }
 
         /// <summary>
@@ -663,13 +666,12 @@ namespace CbModel
         }
 
         /// <summary>
-        /// Hashtable.Add throws on a duplicate key, so a person activated both here and through
-        /// personChange_Notified would throw. person_Activated guards against this and p_Activated
-        /// does not.
+        /// A person activated more than once, for several member entries or both here and through
+        /// personChange_Notified, is kept once under its key.
         /// </summary>
         private void p_Activated(object sender, PersonEventArgs e)
         {
-            people.Add(e.Person.Key, e.Person);
+            people[e.Person.Key] = e.Person;
         }
 
         public override string ToString()
@@ -857,11 +859,11 @@ namespace CbModel
             }
 
             // These are wildcard patterns, and the check and removal go through the dictionary's
-            // pattern matching. Here a "/" separates Key and the person key, while the focus paths
-            // elsewhere join them with no separator.
-            if (sd.Contains(this.Key + "/" + person.Key + "/*"))
+            // pattern matching. Key and the person key are joined with no separator, as in the
+            // focus and event paths.
+            if (sd.Contains(this.Key + person.Key + "/*"))
             {
-                sd.Remove(this.Key + "/" + person.Key + "/*");
+                sd.Remove(this.Key + person.Key + "/*");
             }
 
             if (sd.Contains(this.Key + "/items/*" + person.Key + "/*"))
@@ -871,18 +873,16 @@ namespace CbModel
         }
 
         /// <summary>
-        /// Equality compares hash codes of the key, which is case-sensitive. The == operator
-        /// compares keys without regard to case, so the two can disagree for keys that differ only
-        /// in case.
+        /// Equal as == has it: another place whose key differs at most in letter case.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return obj != null && this.GetHashCode() == obj.GetHashCode();
+            return obj != null && this == obj as Place;
         }
 
         public override int GetHashCode()
         {
-            return this.Key.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Key);
         }
 
         public bool IsSubscribed(Person person)

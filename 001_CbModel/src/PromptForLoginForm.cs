@@ -126,6 +126,7 @@ namespace CbModel
                 {
                     components.Dispose();
                 }
+                rkey.Close();
             }
 			base.Dispose(disposing);
 		}
