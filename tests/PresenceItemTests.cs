@@ -224,6 +224,15 @@ namespace Tests
 			TestSupport.WaitFor(() => seen.OwnerAwareness == 20, "the owner's awareness follows focus and nimbus");
 			Label name = Find<Label>(tile, "nameLbl");
 			TestSupport.WaitFor(() => Find<Label>(tile, "ownerAwarenessLbl").Width == (int)(0.2f * name.Width), "the overlay covers a fifth of the name");
+
+			// Disposed, a transient and the tile are let go: the presence no longer calls them.
+			Control transient = Show(TestSupport.OnUi(() => seen.GetTransientFocus(transientSize)));
+			TestSupport.OnUi(delegate
+			{
+				transient.Dispose();
+				seen.StopItem();
+			});
+			Assert.Null(typeof(Presence).GetField("OwnerAwarenessChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(seen));
 		}
 
 		[Fact]
@@ -257,6 +266,13 @@ namespace Tests
 			Presence fromOne = Start(0, 1), fromTwo = Start(0, 2), toZero = Start(1, 0);
 			Control one = Show(TestSupport.OnUi(() => fromOne.GetTile(100)));
 			Control two = Show(TestSupport.OnUi(() => fromTwo.GetTile(100)));
+			int offUi = 0, changes = 0;
+			TestSupport.OnUi(() => Find<Label>(one, "nameLbl").BackColorChanged += delegate(object s, EventArgs e)
+			{
+				changes++;
+				if (((Control)s).InvokeRequired)
+					offUi++;
+			});
 			Control transient = Show(TestSupport.OnUi(() => toZero.GetTransientFocus(transientSize)));
 			TestSupport.OnUi(() => Find<Button>(transient, "alertBtn").PerformClick());
 
@@ -269,6 +285,14 @@ namespace Tests
 			string alert = place + "/" + users[0] + "/alert";
 			TestSupport.WaitFor(() => !sds[0].Contains(alert) && !sds[1].Contains(alert), "the alert is removed");
 			Assert.False(TestSupport.OnUi(() => flashing(two)));
+
+			// The flashing is done on the UI thread, and stops when the tile is disposed.
+			TestSupport.OnUi(() => fromOne.StopItem());
+			Thread.Sleep(300);
+			int stopped = changes;
+			Thread.Sleep(300);
+			Assert.Equal(stopped, changes);
+			Assert.Equal(0, offUi);
 		}
 
 		[Fact]
@@ -330,6 +354,22 @@ namespace Tests
 			none();
 			TestSupport.OnUi(() => own.AllowBigVideo = true);
 			TestSupport.WaitFor(() => frames > 0 && shown > 0, "allowed, the frames reach the viewer's window");
+
+			// The owner's own window shows them too, and disposes each frame the next one replaces.
+			TestSupport.OnUi(() => own.SeparateItem());
+			Form mine = TestSupport.OnUi(() => Application.OpenForms.OfType<MasterPresenceFull>().Single());
+			PictureBox big = Find<PictureBox>(mine, "bigVideoPictureBox");
+			Func<Image> next = delegate
+			{
+				Image last = TestSupport.OnUi(() => big.Image);
+				TestSupport.WaitFor(() => big.Image != null && big.Image != last, "the owner's window shows the next frame");
+				return TestSupport.OnUi(() => big.Image);
+			};
+			next();
+			Image replaced = next();
+			next();
+			Assert.Throws<ArgumentException>(() => replaced.Width);
+			TestSupport.OnUi(() => mine.Close());
 			TestSupport.OnUi(() => Application.OpenForms.OfType<SlavePresenceFull>().Single().Close());
 			TestSupport.WaitFor(() => own.NumVideoRequests == 0, "closing gives the request back");
 			none();

@@ -101,8 +101,13 @@ namespace PresenceItem
       int shiftedAwareness = this.nimbusSlider.Value + 15;
       if (shiftedAwareness < this.presence.NameAwareness)
       {
-        // Below the name level, the tiles keep whatever they last showed.
-        return;
+        // Below the name level only the status tile shows, at the live value.
+        this.statusTile.Visible = true;
+        this.statusTile.Nimbus = shiftedAwareness;
+        this.nameTile.Visible = false;
+        this.messageTile.Visible = false;
+        this.pictureTile.Visible = false;
+        this.videoTile.Visible = false;
       }
       else if (shiftedAwareness < this.presence.MessageAwareness)
       {
@@ -205,7 +210,11 @@ namespace PresenceItem
     {
       if (this.presence.AllowBigVideo)
       {
+        // As in SetLargeVideo, the frame shown before is disposed once the box holds the new one.
+        Image oldImage = this.bigVideoPictureBox.Image;
         this.bigVideoPictureBox.Image = this.presence.GetBigImage(this.bigVideoPictureBox.Size);
+        if (oldImage != null)
+          oldImage.Dispose();
       }
     }
 

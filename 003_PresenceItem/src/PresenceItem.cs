@@ -976,11 +976,12 @@ namespace PresenceItem
 		
 		public void StopItem ()
 		{
-			// path is only set by StartItem, so this skips unhooking the subscriptions it creates
-			// if it never ran.
+			// path is only set by StartItem, so this and the viewer's block below skip unhooking
+			// the subscriptions it creates if it never ran.
 			if (this.path != null)
 			{
 				this.nimbusSub.Notified -= new SubscriptionEventHandler (nimbusSub_Notified);
+				this.focusSub.Notified -= new SubscriptionEventHandler (focusSub_Notified);
 				this.messageSub.Notified -= new SubscriptionEventHandler (messageSub_Notified);
 				this.imageSub.Notified -= new SubscriptionEventHandler (imageSub_Notified);
 				this.activitySub.Notified -= new SubscriptionEventHandler (activitySub_Notified);
@@ -990,9 +991,11 @@ namespace PresenceItem
 				this.iniCBSub.SubscriptionChanged -= new SubscriptionChangedEventHandler (iniCBSub_SubscriptionChanged);
 			}
 
-			if (!this.master)
+			if (this.path != null && !this.master)
 			{
 				this.alertSub.Notified -= new SubscriptionEventHandler(alertSub_Notified);
+				this.currentUserNimbusSub.Notified -= new SubscriptionEventHandler (ownerAwareness_Notified);
+				this.ownerFocusSub.Notified -= new SubscriptionEventHandler (ownerAwareness_Notified);
 			}
 
 			if (this.master)
@@ -1001,6 +1004,8 @@ namespace PresenceItem
 				this.idle.InputActive -= new EventHandler (idle_InputActive);
 
 				this.idle.Enabled = false;
+				this.soundSub.Notified -= new SubscriptionEventHandler (soundSub_Notified);
+				this.rkey.Close ();
 
 				if (CameraAvailable)
 				{

@@ -110,13 +110,15 @@ namespace PresenceItem
 
             if ( this.presence != null )
             {
-                // The same handlers attached in the constructor are detached, so the presence no
-                // longer holds this tile.
+                // The same handlers attached in the constructor and SetupTile are detached, so the
+                // presence no longer holds this tile.
                 this.presence.MessageChanged -= new EventHandler( this.presence_MessageChanged );
                 this.presence.ImageChanged -= new EventHandler( this.presence_ImageChanged );
                 this.presence.PictureChanged -= new EventHandler(this.presence_PictureChanged);
                 this.presence.StatusChanged -= new EventHandler(this.presence_StatusChanged);
                 this.presence.NameChanged -= new EventHandler(this.presence_NameChanged);
+                // SetupTile's handler too; detaching one that was never attached does nothing.
+                this.presence.OwnerAwarenessChanged -= new EventHandler( this.presence_OwnerAwarenessChanged );
             }
 
             base.Dispose( disposing );
@@ -517,7 +519,8 @@ namespace PresenceItem
 
         public void MakeNoise()
         {
-            // Blinking runs on its own thread so that its sleeps do not block the UI thread.
+            // Blinking runs on its own thread so that its sleeps do not block the UI thread; the
+            // colours themselves are set on the UI thread (see SetColours).
             Thread blink = new Thread( this.Blink );
             blink.Start();
         }
@@ -541,6 +544,19 @@ namespace PresenceItem
 
         private void SetColours( Color colour )
         {
+            // The blink thread hands each change to the UI thread, which owns the controls. Once the
+            // tile is disposed its handle is gone, BeginInvoke refuses, and the change is dropped.
+            if ( this.InvokeRequired )
+            {
+                try
+                {
+                    this.BeginInvoke( new Action<Color>( this.SetColours ), colour );
+                }
+                catch ( InvalidOperationException )
+                {
+                }
+                return;
+            }
             this.nameLbl.BackColor = colour;
             this.messageLbl.BackColor = colour;
             this.pictureBox.BackColor = colour;

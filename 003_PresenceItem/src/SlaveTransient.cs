@@ -124,6 +124,9 @@ namespace PresenceItem
 			// cleared, so lowering the nimbus hides data again.
 			if (this.presence.Nimbus >= this.presence.PictureAwareness)
 			{
+				// The no-picture label is hidden on both paths, whichever image takes its place.
+				pictureLbl.Visible = false;
+
 				// The nimbus allows us to see a picture, see if we need to use the
 				// static picture or the video image.
 				if (this.presence.VideoMode)
@@ -138,16 +141,23 @@ namespace PresenceItem
 				}
 				else
 				{
-                    // The no-picture label is hidden on this path only; the video path leaves it
-                    // as it was.
-                    pictureLbl.Visible = false;
+					Image oldImage = pictureBox.Image;
 					pictureBox.Image = this.presence.GetPicture(pictureBox.Size);
+					if (oldImage != null)
+					{
+						oldImage.Dispose();
+					}
 				}
 			}
 			else
 			{
 				// We're too far away to see the presence's picture.
+				Image oldImage = pictureBox.Image;
 				pictureBox.Image = null;
+				if (oldImage != null)
+				{
+					oldImage.Dispose();
+				}
 				pictureLbl.Visible = true;
 			}
 
@@ -196,6 +206,8 @@ namespace PresenceItem
 			this.presence.MessageChanged -= new EventHandler(presence_MessageChanged);
 			this.presence.PictureChanged -= new EventHandler(presence_PictureChanged);
 			this.presence.ImageChanged -= new EventHandler(presence_ImageChanged);
+			// Hooked only when awareness is displayed; detaching one never attached does nothing.
+			this.presence.OwnerAwarenessChanged -= new EventHandler(presence_OwnerAwarenessChanged);
 
 			// Base disposal runs last, after the handlers are detached.
 			base.Dispose( disposing );
