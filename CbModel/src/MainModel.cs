@@ -576,7 +576,7 @@ namespace CbModel {
         }
 
         private void placesChanged_Notified(object sender, SubscriptionEventArgs e) {
-			if ( e.Reason == SubscriptionNotification.SubscriptionValueAdded ) {
+			if ( e.Reason == SubscriptionNotification.Added ) {
 				// Create a Place object for the notified place.
 				Place p = new Place(sd, this, e.Path, (string) e.Value);
 				// The Place object is built before the duplicate check, so a repeated notice
@@ -587,7 +587,7 @@ namespace CbModel {
 					PlaceEventArgs pe = new PlaceEventArgs(p);
 					OnPlaceAdded(pe);
 				}
-			} else if ( SubscriptionNotification.SubscriptionValueDeleted == e.Reason ) {
+			} else if ( SubscriptionNotification.Removed == e.Reason ) {
 				// Find place in places
 				Place p = (Place) places[e.Path];
 				// Delete it.
@@ -598,7 +598,7 @@ namespace CbModel {
 		}
 
         private void peopleChanged_Notified(object sender, SubscriptionEventArgs e) {
-			if ( e.Reason == SubscriptionNotification.SubscriptionValueAdded ) {
+			if ( e.Reason == SubscriptionNotification.Added ) {
 				// Create a Person object for the notified person.
 				Person p = new Person(sd, this, e.Path);
 				p.Activated += new PersonEventHandler(p_Activated);
@@ -606,7 +606,7 @@ namespace CbModel {
 				p.Activate();
 			} else {
 				// Check to see what was happened.
-				if ( SubscriptionNotification.SubscriptionValueDeleted == e.Reason ) {
+				if ( SubscriptionNotification.Removed == e.Reason ) {
 					// Find person in people
 					Person p = (Person) people[e.Path];
 					people.Remove(e.Path);

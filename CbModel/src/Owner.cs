@@ -240,14 +240,14 @@ namespace CbModel
         string placeKey = e.Path.Substring(0, index);
         Place place = new Place(sd, mainModel, placeKey);
 
-        if (e.Reason == SubscriptionNotification.CREATED) {
+        if (e.Reason == SubscriptionNotification.Added) {
           activatedPlaces[e.Path] = place;
           place.Activated+=new PlaceEventHandler(subscribedPlace_Activated);
           // The place is added to subscribedPlaceKeys and SubscribedPlace is raised only after the
           // Place activates, not when the member entry is created.
           place.Activate();
         }
-        else if (SubscriptionNotification.DELETED == e.Reason) {
+        else if (SubscriptionNotification.Removed == e.Reason) {
           // On delete the key is removed and UnsubscribedPlace is raised, with the place that was
           // activated for the entry, even if it never finished activating.
           place = TakeActivatedPlace(e.Path, place);
@@ -304,7 +304,7 @@ namespace CbModel
       sd[Key+"/contactlist/"+Guid.NewGuid().ToString()+"/presence"] = contactList;
     }
     private void contactListChange_Notified(object sender, SubscriptionEventArgs e) {
-      if (e.Reason == SubscriptionNotification.CREATED) { 
+      if (e.Reason == SubscriptionNotification.Added) { 
           ContactList contactList=new ContactList(sd, mainModel, this, e.Path);
           // Contact lists are keyed by the full presence path. Hashtable.Add throws on a duplicate
           // path.
@@ -313,7 +313,7 @@ namespace CbModel
           contactList.Activate();
           
       }
-      else if (SubscriptionNotification.DELETED == e.Reason) {
+      else if (SubscriptionNotification.Removed == e.Reason) {
         // If the path was never added, contactList is null and ContactListRemoved is raised with a
         // null list.
         ContactList contactList = (ContactList)contactLists[e.Path];
@@ -362,7 +362,7 @@ namespace CbModel
         string placeKey = e.Path.Substring(0, index);
         Place place = new Place(sd, mainModel, placeKey);
 
-        if (e.Reason == SubscriptionNotification.CREATED) {
+        if (e.Reason == SubscriptionNotification.Added) {
           Item invitationItem = new Item(sd, mainModel, e.Path);
           // A second invitation entry for the same place and invitee takes the place of the first.
           invitations[place.Key] = invitationItem;
@@ -371,7 +371,7 @@ namespace CbModel
           place.Activated+=new PlaceEventHandler(invitedPlace_Activated);
           place.Activate();
         }
-        else if (SubscriptionNotification.DELETED == e.Reason) {
+        else if (SubscriptionNotification.Removed == e.Reason) {
           // Removing by place key drops the invitation for the place regardless of which invited
           // entry was deleted.
           invitations.Remove(place.Key);

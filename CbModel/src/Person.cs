@@ -308,7 +308,7 @@ namespace CbModel {
 		}
 
 		private void statusChange_Notified(object sender, SubscriptionEventArgs e) {
-			if (SubscriptionNotification.SubscriptionValueAdded == e.Reason || SubscriptionNotification.SubscriptionValueDeleted == e.Reason) {
+			if (SubscriptionNotification.Added == e.Reason || SubscriptionNotification.Removed == e.Reason) {
 				PersonEventArgs s = new PersonEventArgs(this);
 				OnStatusChanged(s);
 			}
@@ -321,13 +321,13 @@ namespace CbModel {
 		}
 
 		private void ownerContact_Notified(object sender, SubscriptionEventArgs e) {
-			if (SubscriptionNotification.SubscriptionValueAdded == e.Reason || SubscriptionNotification.SubscriptionValueModified == e.Reason) {
+			if (SubscriptionNotification.Added == e.Reason || SubscriptionNotification.Modified == e.Reason) {
 				// The pattern is switched to the contact-specific presence key, and presence stays
 				// inactive until the new subscription reports.
 				presenceActive = false;
 				presence.Pattern = (string) e.Value;
 			} else {
-				if (SubscriptionNotification.SubscriptionValueDeleted == e.Reason) {
+				if (SubscriptionNotification.Removed == e.Reason) {
 					presenceActive = false;
 					presence.Pattern = key + "/default_presence";
 				}
@@ -348,7 +348,7 @@ namespace CbModel {
 		private void presence_SubscriptionChanged(object sender, SubscriptionChangedEventArgs e) {
 			// Activation needs an added or modified reason; any other reason leaves presence
 			// inactive.
-			if ((SubscriptionNotification.SubscriptionValueAdded == e.Reason) || (SubscriptionNotification.SubscriptionValueModified == e.Reason)) {
+			if ((SubscriptionNotification.Added == e.Reason) || (SubscriptionNotification.Modified == e.Reason)) {
 				presenceActive = true;
 				CheckActive();
 			}

@@ -896,7 +896,7 @@ namespace CbModel
         private void itemsChanged_Notified(object sender, SubscriptionEventArgs e)
         {
             // Look to compute events which affect the place's item set.
-            if (e.Reason == SubscriptionNotification.Change)
+            if (e.Reason == SubscriptionNotification.Added)
             {
                 // Make sure the item is still in the dictionary. Since the subscription
                 // is pattern based, it may be that we got the notification just before
@@ -920,7 +920,7 @@ namespace CbModel
                 }
             }
             // If the item was removed from the place
-            else if (SubscriptionNotification.Delete == e.Reason
+            else if (SubscriptionNotification.Removed == e.Reason
                 && items.Contains(e.Path))
             {
                 Item item = (Item)items[e.Path];
@@ -1048,7 +1048,7 @@ namespace CbModel
         private void personChange_Notified(object sender, SubscriptionEventArgs e)
         {
             // New people joining the place.
-            if (e.Reason == SubscriptionNotification.Change)
+            if (e.Reason == SubscriptionNotification.Added)
             {
                 // Person is rebuilt from the stored value, which is the member's person key.
                 // Whether it is already active decides between waiting for Activated and adding it
@@ -1065,7 +1065,7 @@ namespace CbModel
                     person_Activated(null, args);
                 }
             }
-            else if (SubscriptionNotification.Delete == e.Reason
+            else if (SubscriptionNotification.Removed == e.Reason
                 && people.Contains((string)e.PreviousValue))
             {
                 Person person = (Person)people[(string)e.PreviousValue];
@@ -1316,7 +1316,7 @@ namespace CbModel
 
         private void itemNimbusEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 if (this.sd.Contains(e.Path) == true)
                 {
@@ -1348,7 +1348,7 @@ namespace CbModel
 
         private void itemSeparateEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 if (this.sd.Contains(e.Path) == true)
                 {
@@ -1397,7 +1397,7 @@ namespace CbModel
         // Display a tile in the middle of workspace due to one of the following actions: 1. I create a search chat, 2. I remove one of my items, 3. Someone (nb and/or me) adds a chat with me in search in the chat widget, and 4. Someone removes one of my items.
         private void itemTileEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Verify if this is the map
                 if (this.sd.Contains(e.Path) == true)
@@ -1500,7 +1500,7 @@ namespace CbModel
         // Change the place size
         private void placeFocusEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1534,7 +1534,7 @@ namespace CbModel
         // Change the item lock
         private void itemLockEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1567,7 +1567,7 @@ namespace CbModel
         // Change only my focus with any item
         private void itemFocusEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1662,7 +1662,7 @@ namespace CbModel
         // item status 
         private void itemStatusEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1712,7 +1712,7 @@ namespace CbModel
         // item picture
         private void itemPictureEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1760,7 +1760,7 @@ namespace CbModel
         // item message
         private void itemMessageEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1806,7 +1806,7 @@ namespace CbModel
         // item buzz
         private void itemAlertEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1853,7 +1853,7 @@ namespace CbModel
         // item invitation
         private void itemInvitationEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1892,7 +1892,7 @@ namespace CbModel
         // item activity response
         private void itemActivityResponseEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            if (SubscriptionNotification.Assign == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason)
             {
                 // Make sure the item is still in the dictionary.  
                 if (this.sd.Contains(e.Path) == true)
@@ -1936,9 +1936,9 @@ namespace CbModel
         // item Photo
         private void itemPhotoEventChange_Notified(object sender, SubscriptionEventArgs e)
         {
-            // Photos also react to Change, not just Assign, so new photo entries under the
+            // Photos also react to Added, not just Modified, so new photo entries under the
             // wildcard pattern prompt questions.
-            if (SubscriptionNotification.Assign == e.Reason || SubscriptionNotification.Change == e.Reason)
+            if (SubscriptionNotification.Modified == e.Reason || SubscriptionNotification.Added == e.Reason)
             {
                 if (this.sd.Contains(e.Path) == true)
                 {

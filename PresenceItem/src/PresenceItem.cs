@@ -1037,7 +1037,7 @@ namespace PresenceItem
 
 		private void soundSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				this.spkr.Play (e.Value as IWaveform);
 			}
@@ -1049,7 +1049,7 @@ namespace PresenceItem
 
 		private void ownerAwareness_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				OnOwnerAwarenessChanged (new EventArgs ());
 			}
@@ -1061,7 +1061,7 @@ namespace PresenceItem
 
 		private void imageSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				// The previous image is disposed only after the field points to the new one, so
 				// readers never see a disposed image through this field.
@@ -1087,7 +1087,7 @@ namespace PresenceItem
 
 		private void bigImageRequestSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				// The count of viewers drives the big camera. Zero stops it. Any other value
 				// starts it, but only while the owner allows big video.
@@ -1129,7 +1129,7 @@ namespace PresenceItem
 		private void bigImageSub_Notified (object sender, SubscriptionEventArgs e)
 		{
 			// Big frames are ignored while the owner does not allow big video.
-			if (AllowBigVideo && (e.Reason != SubscriptionNotification.Revoked))
+			if (AllowBigVideo && (e.Reason != SubscriptionNotification.Removed))
 			{
 				OnBigImageChanged (new EventArgs ());
 			}
@@ -1151,7 +1151,7 @@ namespace PresenceItem
 
 		private void activitySub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				OnStatusChanged (new EventArgs ());
 			}
@@ -1178,7 +1178,7 @@ namespace PresenceItem
 
 		private void pictureSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				OnPictureChanged (new EventArgs ());
 			}
@@ -1203,7 +1203,7 @@ namespace PresenceItem
 
 		private void messageSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				OnMessageChanged (new EventArgs ());
 			}
@@ -1227,7 +1227,7 @@ namespace PresenceItem
 
 		private void nimbusSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if ((e.Reason != SubscriptionNotification.Revoked) && (e.Value != null))
+			if ((e.Reason != SubscriptionNotification.Removed) && (e.Value != null))
 			{
 				nimbus = (int)e.Value;
 				OnNimbusChanged (new EventArgs ());
@@ -1281,7 +1281,7 @@ namespace PresenceItem
 
 		private void focusSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if ((e.Reason != SubscriptionNotification.Revoked) && (e.Value != null))
+			if ((e.Reason != SubscriptionNotification.Removed) && (e.Value != null))
 			{
 				focus = (int)e.Value;
 				OnFocusChanged (new EventArgs ());
@@ -1345,7 +1345,7 @@ namespace PresenceItem
 
 		private void alertSub_Notified (object sender, SubscriptionEventArgs e)
 		{
-			if (e.Reason != SubscriptionNotification.Revoked)
+			if (e.Reason != SubscriptionNotification.Removed)
 			{
 				string ownerKey = (sd[path] as Map) ["owner"] as string;
 

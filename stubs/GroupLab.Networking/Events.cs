@@ -4,24 +4,15 @@ using System;
 
 namespace GroupLab.Networking
 {
-	/// <summary>One value per kind of change; the names the callers use are aliases.</summary>
+	/// <summary>One value per kind of change.</summary>
 	public enum SubscriptionNotification
 	{
 		/// <summary>A key was created (for SubscriptionChanged: the subscription became active).</summary>
 		Added = 0,
-		Change = 0,
-		CREATED = 0,
-		SubscriptionValueAdded = 0,
 		/// <summary>A key's value was replaced (for SubscriptionChanged: the pattern changed).</summary>
 		Modified = 1,
-		Assign = 1,
-		SubscriptionValueModified = 1,
 		/// <summary>A key was removed (for SubscriptionChanged: the subscription was disabled).</summary>
 		Removed = 2,
-		Delete = 2,
-		DELETED = 2,
-		SubscriptionValueDeleted = 2,
-		Revoked = 2,
 	}
 
 	public delegate void DisconnectedEventHandler(object sender, DisconnectedEventArgs e);
