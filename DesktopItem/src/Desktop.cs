@@ -18,7 +18,7 @@ namespace DesktopItem {
 	public class Desktop : IItem {				
 		private SharedDictionary sd;
 		private string key;
-		private string currrentUserKey;
+		private string currentUserKey;
 		private Subscription masterOffSub;
 		private Subscription bigImgSub;
 		private Subscription bigImgRequestSub;
@@ -74,7 +74,7 @@ namespace DesktopItem {
 		Subscription updateRateSub;
 		Subscription maxZoomPercentSub;
 		private int zoomLevelPercent;		
-		Timer sepUpdateTimer;		
+		Timer updateTimer;		
 		DesktopLib.RegionCapture rc;		
 		DesktopLib.WindowCapture wc;
 		DesktopLib.WindowCapture awc;
@@ -111,7 +111,7 @@ namespace DesktopItem {
 		public void StartItem( SharedDictionary sd, string path, bool master, string currentUserKey ) {
 			this.sd = sd;			
 			key = path;
-			currrentUserKey = currentUserKey;
+			this.currentUserKey = currentUserKey;
 			this.master = master;
 			transients = new System.Collections.ArrayList();
 			pngObj = new PNGClass();
@@ -154,8 +154,8 @@ namespace DesktopItem {
 
 			// The place must define a colour Map with int entries red, green and blue. Otherwise
 			// this line throws and the item does not start.
-			Map c = this.sd[(((Map)this.sd[key])["place"]) + "/colour"] as Map;
-			colour = new ColourGenerator.ColourGenerator( System.Drawing.Color.FromArgb( (int)c["red"], (int)c["green"], (int)c["blue"] ) );
+			Map colourMap = this.sd[(((Map)this.sd[key])["place"]) + "/colour"] as Map;
+			colour = new ColourGenerator.ColourGenerator( System.Drawing.Color.FromArgb( (int)colourMap["red"], (int)colourMap["green"], (int)colourMap["blue"] ) );
 
 			if ( IsMaster() ) {
 				rc = new DesktopLib.RegionCapture();
@@ -520,7 +520,7 @@ namespace DesktopItem {
 		/// Returns the current user name.
 		/// </summary>
 		public string CurrentName {
-			get { return (string)sd[currrentUserKey]; }
+			get { return (string)sd[currentUserKey]; }
 		}
 
 		/// <summary>
@@ -684,7 +684,7 @@ namespace DesktopItem {
 						tile.ShowErrorMsg = false;
 						break;
 					case CaptureMethod.ActiveWindow:
-						imagePhoto = Clarity < 0 ? awc.GrabWindowPhoto() : awc.GrabWindowPhoto( Clarity, DistortStyle );;						
+						imagePhoto = Clarity < 0 ? awc.GrabWindowPhoto() : awc.GrabWindowPhoto( Clarity, DistortStyle );						
 						tile.ShowErrorMsg = false;
 						break;
 				}							
@@ -808,8 +808,7 @@ namespace DesktopItem {
 				// As in GrabImage, a negative Clarity means no distortion.
 				if ( Clarity >= 0 )
 					p.Distort( Clarity, DistortStyle );
-				Image img = Image.FromHbitmap( p.Hbitmap );
-				return img;
+				return Image.FromHbitmap( p.Hbitmap );
 			}
 			else {
 				Type type = typeof( Desktop );
@@ -824,8 +823,7 @@ namespace DesktopItem {
 					Photo use = big ? bigPhoto : thumbnailPhoto;
 					Photo p = use.Copy( 0, 0, use.Width, use.Height, PhotoCopyStyle.None ) as Photo;
 					ScalePhoto( size, p );
-					Image img = Image.FromHbitmap( p.Hbitmap );	
-					return img;
+					return Image.FromHbitmap( p.Hbitmap );
 				}
 				else {
 					Type type = typeof( Desktop );
@@ -839,8 +837,7 @@ namespace DesktopItem {
 					Collabrary.Buffer pic = (Collabrary.Buffer)sd[which];
 					Photo p = (Photo)pngObj.Decompress( pic );
 					ScalePhoto( size, p );
-					Image img = Image.FromHbitmap( p.Hbitmap );
-					return img;
+					return Image.FromHbitmap( p.Hbitmap );
 				}
 				catch ( Exception ) {
 					Type type = typeof( Desktop );
@@ -875,27 +872,25 @@ namespace DesktopItem {
 				// and so 128x96. Any exception from Resize is swallowed, which leaves the photo at
 				// its original size.
 				if ( p.Width >= p.Height ) {
-					float ratio = (float)p.Height / (float)p.Width;
-					int width = (int)( size.Width * ratio );
-					if ( width < size.Height )
-						p.Resize( size.Width, width, true );
+					float ratio = (float)p.Height / p.Width;
+					int height = (int)( size.Width * ratio );
+					if ( height < size.Height )
+						p.Resize( size.Width, height, true );
 					else {																	
 						// The scaled height would overflow the box. The box height is used instead
-						// and the width is derived from it; here the first argument is a width
-						// despite the variable's name.
-						int height = (int)( size.Height / ratio ) ;
-						p.Resize( height, size.Height, true );
+						// and the width is derived from it.
+						int width = (int)( size.Height / ratio ) ;
+						p.Resize( width, size.Height, true );
 					}
 				}
 				else{
-					float ratio = (float)p.Width / (float)p.Height;
+					float ratio = (float)p.Width / p.Height;
 					int width = (int)( size.Height * ratio ) ;
 					if ( width < size.Width )
 						p.Resize( width, size.Height, true );
 					else {															
 						// Same case for portrait images. The width is pinned to the box width and
-						// the height is derived from it; the variable named height really is the
-						// height here.
+						// the height is derived from it.
 						int height = (int)( size.Width / ratio );					
 						p.Resize( size.Width, height, true );
 					}
@@ -924,16 +919,15 @@ namespace DesktopItem {
 				imageChanged( this, e );
 
 			// Used to update other clients that the Desktop image thumbnail has changed.
-			ChangeEventArgs args = new ChangeEventArgs( 50 );
-			OnItemChanged( args );
+			OnItemChanged( new ChangeEventArgs( 50 ) );
 		}
 
 		/// <summary>
 		/// Gets or sets the UpdateTimer (used when time is elapsed for turning the timer off).
 		/// </summary>
 		public Timer UpdateTimer {
-			get { return sepUpdateTimer; }
-			set { sepUpdateTimer = value; }
+			get { return updateTimer; }
+			set { updateTimer = value; }
 		}
 
 		/// <summary>
@@ -971,7 +965,7 @@ namespace DesktopItem {
 				tile.BorderColor = Color.Red;
 			else
 				tile.BorderVisible = false;	
-			if ( ( (Enum)CapturingMethod ).Equals( CaptureMethod.Region ) ) {
+			if ( CapturingMethod.Equals( CaptureMethod.Region ) ) {
 				rc.HandlesColor = Color.Red;
 				rc.HandlesOpacity = .25;
 			}
@@ -994,7 +988,7 @@ namespace DesktopItem {
 			if ( requests <= 0 )
 				tile.BorderVisible = true;		
 			tile.BorderColor = Color.Yellow;	
-			if ( ( (Enum)CapturingMethod ).Equals( CaptureMethod.Region ) ) {
+			if ( CapturingMethod.Equals( CaptureMethod.Region ) ) {
 				rc.HandlesColor = Color.Yellow;
 				rc.HandlesOpacity = 1;
 			}
@@ -1046,8 +1040,7 @@ namespace DesktopItem {
 			// currently holding a request for the big image, as kept by RequestBigImage and
 			// ReleaseBigImage.
 			if ( SubscriptionNotification.Modified == e.Reason ) {
-				int req = (int)e.Value;
-				requests = req;
+				requests = (int)e.Value;
 				// The big image is published only while at least one request is held. It is
 				// cleared to null when the count reaches zero, so an unused full-size image is not
 				// kept in the shared dictionary.
@@ -1132,8 +1125,7 @@ namespace DesktopItem {
 			// A new chat item is created only when none is recorded. An existing one is reused,
 			// and the message subscription is made again on each call.
 			if ( sd[chatItemPath] == null ) {
-				string newKey = PlaceKey + "/items/" + Guid.NewGuid().ToString();
-				CreateChatItem( newKey );
+				CreateChatItem( PlaceKey + "/items/" + Guid.NewGuid().ToString() );
 			}
 			chatMsgSub = new Subscription();
 			chatMsgSub.BeginInit();
@@ -1185,7 +1177,7 @@ namespace DesktopItem {
 
 			Map chatMessages = new Map();
 			chatMessages["message"] = message;
-			chatMessages["sender"] = sd[currrentUserKey];
+			chatMessages["sender"] = sd[currentUserKey];
 			// The "#-0" suffix on the messages path is how a new message is added to the shared
 			// message list. The chat item is created first if none exists.
 			sd[sd[chatItemPath] + "/messages#-0"] = chatMessages;
@@ -1259,8 +1251,7 @@ namespace DesktopItem {
 		public SharedDictionary.Vector GetAllMessages() {
 			string key = sd[chatItemPath] as string;
 			if ( key != null && sd.Contains( key + "/messages" ) ) {
-				SharedDictionary.Vector allMessages = sd[key + "/messages"] as SharedDictionary.Vector;			
-				return allMessages;
+				return sd[key + "/messages"] as SharedDictionary.Vector;
 			}
 			else
 				return null;
@@ -1271,8 +1262,7 @@ namespace DesktopItem {
 		/// </summary>
 		private void pointerSub_Notified( object sender, SubscriptionEventArgs e ) {
 			if ( e.Value != null ) {
-				string ownerName = (string)e.Value;
-				telepointer.TelepointerName = ownerName;
+				telepointer.TelepointerName = (string)e.Value;
 			}
 			else
 				telepointer.TelepointerName = String.Empty;				
@@ -1290,14 +1280,13 @@ namespace DesktopItem {
 		/// </summary>
 		public void StartRemotePointing() {
 			if ( RemoteActivityOccurring() ) {
-				string name = OwnerName;
-				MessageBox.Show( name + " is already involved in Remote Pointing with someone else.", "Remote Pointing" );
+				MessageBox.Show( OwnerName + " is already involved in Remote Pointing with someone else.", "Remote Pointing" );
 			}
 			else {
 				if ( RP == null ) {
 					// Writing the current user's key asks the owner. The reply names the requester,
 					// and grantedSub_Notified acts only on the reply to this viewer's own request.
-					sd[permissionPath] = currrentUserKey;
+					sd[permissionPath] = currentUserKey;
 					waitingForPermission = true;
 				}
 			}
@@ -1321,7 +1310,7 @@ namespace DesktopItem {
 			// Every viewer receives the shared answer; it names the requester it is for.
 			Map answer = new Map();
 			answer["requester"] = e.Value;
-			answer["granted"] = ( (Enum)dr ).Equals( DialogResult.Yes );
+			answer["granted"] = dr.Equals( DialogResult.Yes );
 			sd[grantedPath] = answer;
 		}
 
@@ -1332,7 +1321,7 @@ namespace DesktopItem {
 			if ( e.Reason != SubscriptionNotification.Removed ) {
 				Map answer = (Map)e.Value;
 				bool granted = (bool)answer["granted"];																
-				if ( waitingForPermission && currrentUserKey.Equals( answer["requester"] ) ) {
+				if ( waitingForPermission && currentUserKey.Equals( answer["requester"] ) ) {
 					if ( granted ) {
 						RP = new RemotePointing( this );
 						RP.Closed += new EventHandler( rp_Closed );
@@ -1373,11 +1362,11 @@ namespace DesktopItem {
 					this.ImageDescription = rc.Description;
 					break;
 				case CaptureMethod.Window:
-					IntPtr inptr = (IntPtr)param;
+					IntPtr hWnd = (IntPtr)param;
 					// A zero handle keeps the previous window capture, which may be null if no
 					// window was chosen before.
-					if ( !inptr.Equals( IntPtr.Zero ) )
-						wc = new WindowCapture( inptr );						
+					if ( !hWnd.Equals( IntPtr.Zero ) )
+						wc = new WindowCapture( hWnd );						
 					break;
 				case CaptureMethod.ActiveWindow:
 					this.ImageDescription = "Active Window";
@@ -1401,7 +1390,7 @@ namespace DesktopItem {
 				// The hook can stay running after switching away only if StopWindowsMouseHook is
 				// skipped. Hence the image is updated only when the active window is the current
 				// capture method.
-				if ( ( (Enum)CapturingMethod ).Equals( CaptureMethod.ActiveWindow ) )
+				if ( CapturingMethod.Equals( CaptureMethod.ActiveWindow ) )
 					UpdateImage();
 			}
 		}
@@ -1511,8 +1500,7 @@ namespace DesktopItem {
 			if ( SubscriptionNotification.Removed != e.Reason )	//if not falling out of scope call the changed event
 				OnIdleStatusChanged( new EventArgs() );
 			// Item change 30 is raised for every idle status notification, including removal.
-			ChangeEventArgs args = new ChangeEventArgs( 30 );
-			OnItemChanged( args );
+			OnItemChanged( new ChangeEventArgs( 30 ) );
 		}
 
 		private void idle_InputIdle( object sender, EventArgs e ) {

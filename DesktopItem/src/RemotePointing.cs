@@ -13,12 +13,12 @@ namespace DesktopItem
     public class RemotePointing : Form
     {
         private PictureBox pictureBox1;
-        private RichTextBox richTextBox1;
-        private RichTextBox richTextBox2;
-        private Button button1;
-        private Label label1;
+        private RichTextBox chatBox;
+        private RichTextBox entryBox;
+        private Button sendBtn;
+        private Label updatedLbl;
         private Desktop desktop;
-        private Label label2;
+        private Label markerLbl;
         private bool mouseDown;
 
         private System.ComponentModel.Container components = null;
@@ -36,9 +36,9 @@ namespace DesktopItem
 
             Text = "Remote Pointing - " + this.desktop.OwnerName + " (" + this.desktop.PlaceName + ")";
             BackColor = this.desktop.Colour.BaseColour;
-            button1.ForeColor = this.desktop.Colour.BaseColour;
-            button1.BackColor = this.desktop.Colour.DarkColour;
-            richTextBox1.BackColor = this.desktop.Colour.BaseColour;
+            sendBtn.ForeColor = this.desktop.Colour.BaseColour;
+            sendBtn.BackColor = this.desktop.Colour.DarkColour;
+            chatBox.BackColor = this.desktop.Colour.BaseColour;
 
             // The big image is requested before the first SetImage. The handler is attached only
             // afterwards, so later updates refresh it.
@@ -51,12 +51,12 @@ namespace DesktopItem
             this.pictureBox1.MouseMove += new MouseEventHandler(pictureBox1_MouseMove);
             this.pictureBox1.MouseUp += new MouseEventHandler(pictureBox1_MouseUp);
 
-            this.label2.MouseDown += new MouseEventHandler(label2_MouseDown);
-            this.label2.MouseMove += new MouseEventHandler(label2_MouseMove);
-            this.label2.MouseUp += new MouseEventHandler(label2_MouseUp);
+            this.markerLbl.MouseDown += new MouseEventHandler(markerLbl_MouseDown);
+            this.markerLbl.MouseMove += new MouseEventHandler(markerLbl_MouseMove);
+            this.markerLbl.MouseUp += new MouseEventHandler(markerLbl_MouseUp);
 
             this.desktop.CreateChatItem();
-            this.richTextBox2.KeyUp += new KeyEventHandler(richTextBox2_KeyUp);
+            this.entryBox.KeyUp += new KeyEventHandler(entryBox_KeyUp);
 
             // Chat messages sent before this window opened are replayed into the log.
             GroupLab.Networking.SharedDictionary.Vector messages = this.desktop.GetAllMessages();
@@ -92,11 +92,11 @@ namespace DesktopItem
         private void InitializeComponent()
         {
             this.pictureBox1 = new PictureBox();
-            this.richTextBox1 = new RichTextBox();
-            this.richTextBox2 = new RichTextBox();
-            this.button1 = new Button();
-            this.label1 = new Label();
-            this.label2 = new Label();
+            this.chatBox = new RichTextBox();
+            this.entryBox = new RichTextBox();
+            this.sendBtn = new Button();
+            this.updatedLbl = new Label();
+            this.markerLbl = new Label();
             this.SuspendLayout();
             // 
             // pictureBox1
@@ -108,58 +108,58 @@ namespace DesktopItem
             this.pictureBox1.TabIndex = 0;
             this.pictureBox1.TabStop = false;
             // 
-            // richTextBox1
+            // chatBox
             // 
-            this.richTextBox1.Location = new Point(0, 0);
-            this.richTextBox1.Name = "richTextBox1";
-            this.richTextBox1.ReadOnly = true;
-            this.richTextBox1.Size = new System.Drawing.Size(200, 456);
-            this.richTextBox1.TabIndex = 1;
-            this.richTextBox1.Text = "";
+            this.chatBox.Location = new Point(0, 0);
+            this.chatBox.Name = "chatBox";
+            this.chatBox.ReadOnly = true;
+            this.chatBox.Size = new System.Drawing.Size(200, 456);
+            this.chatBox.TabIndex = 1;
+            this.chatBox.Text = "";
             // 
-            // richTextBox2
+            // entryBox
             // 
-            this.richTextBox2.Location = new Point(0, 456);
-            this.richTextBox2.Name = "richTextBox2";
-            this.richTextBox2.Size = new System.Drawing.Size(200, 104);
-            this.richTextBox2.TabIndex = 2;
-            this.richTextBox2.Text = "";
+            this.entryBox.Location = new Point(0, 456);
+            this.entryBox.Name = "entryBox";
+            this.entryBox.Size = new System.Drawing.Size(200, 104);
+            this.entryBox.TabIndex = 2;
+            this.entryBox.Text = "";
             // 
-            // button1
+            // sendBtn
             // 
-            this.button1.Location = new Point(112, 568);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(88, 56);
-            this.button1.TabIndex = 3;
-            this.button1.Text = "Send";
-            this.button1.Click += new EventHandler(button1_Click);
+            this.sendBtn.Location = new Point(112, 568);
+            this.sendBtn.Name = "sendBtn";
+            this.sendBtn.Size = new System.Drawing.Size(88, 56);
+            this.sendBtn.TabIndex = 3;
+            this.sendBtn.Text = "Send";
+            this.sendBtn.Click += new EventHandler(sendBtn_Click);
             // 
-            // label1
+            // updatedLbl
             // 
-            this.label1.Location = new Point(208, 608);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(296, 16);
-            this.label1.TabIndex = 4;
-            this.label1.Text = "Last Updated:";
+            this.updatedLbl.Location = new Point(208, 608);
+            this.updatedLbl.Name = "updatedLbl";
+            this.updatedLbl.Size = new System.Drawing.Size(296, 16);
+            this.updatedLbl.TabIndex = 4;
+            this.updatedLbl.Text = "Last Updated:";
             // 
-            // label2
+            // markerLbl
             // 
-            this.label2.BackColor = Color.Red;
-            this.label2.Location = new Point(816, 600);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(8, 8);
-            this.label2.TabIndex = 5;
-            this.label2.Visible = false;
+            this.markerLbl.BackColor = Color.Red;
+            this.markerLbl.Location = new Point(816, 600);
+            this.markerLbl.Name = "markerLbl";
+            this.markerLbl.Size = new System.Drawing.Size(8, 8);
+            this.markerLbl.TabIndex = 5;
+            this.markerLbl.Visible = false;
             // 
             // RemotePointing
             // 
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.ClientSize = new System.Drawing.Size(1008, 630);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.label2);
-            this.Controls.Add(this.button1);
-            this.Controls.Add(this.richTextBox2);
-            this.Controls.Add(this.richTextBox1);
+            this.Controls.Add(this.updatedLbl);
+            this.Controls.Add(this.markerLbl);
+            this.Controls.Add(this.sendBtn);
+            this.Controls.Add(this.entryBox);
+            this.Controls.Add(this.chatBox);
             this.Controls.Add(this.pictureBox1);
             this.Name = "RemotePointing";
             this.Text = "RemotePointing";
@@ -176,7 +176,7 @@ namespace DesktopItem
             // so level 0 fits the canvas and level 10 is 1:1. With a canvas 800 wide and a
             // 1600-wide image, rscale is 0.5, dmscale is 0.05, and level 4 gives 0.7, so w is
             // 1120.
-            float rscale = (float)Desktop.SEPARATE_CANVAS_SIZE.Width / (float)bigImageSize.Width;
+            float rscale = (float)Desktop.SEPARATE_CANVAS_SIZE.Width / bigImageSize.Width;
             float mscale = 1f - rscale;
             float dmscale = mscale / 10f;
 
@@ -198,14 +198,14 @@ namespace DesktopItem
             if (h > pictureBox1.Height)
             {
                 Height += (h - pictureBox1.Height);
-                // label1 sits just under the picture, so it follows the picture's bottom edge.
-                label1.Location = new Point(label1.Location.X, label1.Location.Y + (h - pictureBox1.Height));
+                // updatedLbl sits just under the picture, so it follows the picture's bottom edge.
+                updatedLbl.Location = new Point(updatedLbl.Location.X, updatedLbl.Location.Y + (h - pictureBox1.Height));
                 pictureBox1.Height = h;
             }
             else if (h < pictureBox1.Height)
             {
                 Height -= (pictureBox1.Height - h);
-                label1.Location = new Point(label1.Location.X, label1.Location.Y - (pictureBox1.Height - h));
+                updatedLbl.Location = new Point(updatedLbl.Location.X, updatedLbl.Location.Y - (pictureBox1.Height - h));
                 pictureBox1.Height = h;
             }
 
@@ -216,8 +216,7 @@ namespace DesktopItem
             if (oldImage != null)
                 oldImage.Dispose();
 
-            System.DateTime updated = this.desktop.GetLastUpdated();
-            label1.Text = "Last Updated: " + updated;
+            updatedLbl.Text = "Last Updated: " + this.desktop.GetLastUpdated();
         }
 
         /// <summary>
@@ -226,15 +225,15 @@ namespace DesktopItem
         /// </summary>
         private void MoveTelepointer(int eX, int eY)
         {
-            float percentX = (float)eX / (float)this.pictureBox1.Image.Width;
-            float percentY = (float)eY / (float)this.pictureBox1.Image.Height;
+            float percentX = (float)eX / this.pictureBox1.Image.Width;
+            float percentY = (float)eY / this.pictureBox1.Image.Height;
             int scaledX = (int)(percentX * 100);
             int scaledY = (int)(percentY * 100);
 
             // The marker is a child of the form, not the picture, so it is shifted by the
             // picture's left offset. No vertical shift is applied because the picture sits at the
             // top of the form.
-            label2.Location = new Point(eX + pictureBox1.Location.X, eY);
+            markerLbl.Location = new Point(eX + pictureBox1.Location.X, eY);
             this.desktop.SendMouseMove(scaledX, scaledY);
         }
 
@@ -244,7 +243,7 @@ namespace DesktopItem
             if (this.mouseDown && MouseInBounds(e.X, e.Y))
             {
                 MoveTelepointer(e.X, e.Y);
-                this.label2.Visible = true;
+                this.markerLbl.Visible = true;
             }
         }
 
@@ -259,32 +258,32 @@ namespace DesktopItem
             this.mouseDown = false;
         }
 
-        private void label2_MouseDown(object sender, MouseEventArgs e)
+        private void markerLbl_MouseDown(object sender, MouseEventArgs e)
         {
             this.mouseDown = true;
 
             // Once the marker is under the cursor it receives the mouse events. Converting label
             // coordinates back to picture coordinates lets a drag continue over it.
-            int w = e.X + this.label2.Location.X - this.pictureBox1.Location.X;
-            int h = e.Y + this.label2.Location.Y;
+            int x = e.X + this.markerLbl.Location.X - this.pictureBox1.Location.X;
+            int y = e.Y + this.markerLbl.Location.Y;
 
-            if (this.mouseDown && MouseInBounds(w, h))
+            if (this.mouseDown && MouseInBounds(x, y))
             {
-                MoveTelepointer(w, h);
-                this.label2.Visible = true;
+                MoveTelepointer(x, y);
+                this.markerLbl.Visible = true;
             }
         }
 
-        private void label2_MouseMove(object sender, MouseEventArgs e)
+        private void markerLbl_MouseMove(object sender, MouseEventArgs e)
         {
-            int w = e.X + this.label2.Location.X - this.pictureBox1.Location.X;
-            int h = e.Y + this.label2.Location.Y;
+            int x = e.X + this.markerLbl.Location.X - this.pictureBox1.Location.X;
+            int y = e.Y + this.markerLbl.Location.Y;
 
-            if (this.mouseDown && MouseInBounds(w, h))
-                MoveTelepointer(w, h);
+            if (this.mouseDown && MouseInBounds(x, y))
+                MoveTelepointer(x, y);
         }
 
-        private void label2_MouseUp(object sender, MouseEventArgs e)
+        private void markerLbl_MouseUp(object sender, MouseEventArgs e)
         {
             this.mouseDown = false;
         }
@@ -299,12 +298,12 @@ namespace DesktopItem
             SetImage();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void sendBtn_Click(object sender, EventArgs e)
         {
             SendMessage();
         }
 
-        private void richTextBox2_KeyUp(object sender, KeyEventArgs e)
+        private void entryBox_KeyUp(object sender, KeyEventArgs e)
         {
             // On KeyUp the Enter newline is already in the box, and Trim in SendMessage removes
             // it. Shift+Enter keeps a line break in the draft.
@@ -314,26 +313,26 @@ namespace DesktopItem
 
         private void SendMessage()
         {
-            this.desktop.SendMessage(this.richTextBox2.Text.Trim());
-            this.richTextBox2.Clear();
+            this.desktop.SendMessage(this.entryBox.Text.Trim());
+            this.entryBox.Clear();
         }
 
         public void UpdateText(Map message)
         {
             // A newline is added only between messages, so the log never starts with a blank line.
-            if ( this.richTextBox1.Text.Length > 0 )
-                this.richTextBox1.AppendText("\n");
+            if ( this.chatBox.Text.Length > 0 )
+                this.chatBox.AppendText("\n");
             // The selection colour and indent set before AppendText apply to the text it appends:
             // a grey sender line, then the indented black body.
-            this.richTextBox1.SelectionColor = Color.DarkGray;
-            this.richTextBox1.SelectionIndent = 0;
-            this.richTextBox1.AppendText(message["sender"] + ":\n");
-            this.richTextBox1.SelectionIndent = 8;
-            this.richTextBox1.SelectionColor = Color.Black;
-            this.richTextBox1.AppendText(message["message"] as string);
+            this.chatBox.SelectionColor = Color.DarkGray;
+            this.chatBox.SelectionIndent = 0;
+            this.chatBox.AppendText(message["sender"] + ":\n");
+            this.chatBox.SelectionIndent = 8;
+            this.chatBox.SelectionColor = Color.Black;
+            this.chatBox.AppendText(message["message"] as string);
             // Focus ends on the entry box so typing can go on.
-            this.richTextBox1.Focus();
-            this.richTextBox2.Focus();
+            this.chatBox.Focus();
+            this.entryBox.Focus();
         }
 
         public void MaxZoomChanged()
@@ -343,14 +342,14 @@ namespace DesktopItem
 
         public void RemoveMarker()
         {
-            this.label2.Visible = false;
+            this.markerLbl.Visible = false;
         }
 
         public bool MarkerVisible
         {
             get 
             {
-                return this.label2.Visible; 
+                return this.markerLbl.Visible; 
             }
         }
     }
