@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The model's jobs through the real MainModel against the in-process server. Each test runs in
+	/// The model through the real MainModel against the in-process server. Each test runs in
 	/// a fresh working directory (CB.ini, questions.txt, an empty items folder) and starts with no
 	/// ItemFactory: the factory is one per process and bound to the first model that makes an
 	/// item, so it is reset before each test's model starts. A second user is a plain client.

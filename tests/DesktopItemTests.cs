@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Jobs 11 and 12: screen sharing and remote pointing, through the real Desktop item of an
+	/// Screen sharing and remote pointing, through the real Desktop item of an
 	/// owner and of a viewer, each on a dictionary of its own, on the keys the model writes.
 	/// </summary>
 	public class DesktopItemTests : IDisposable

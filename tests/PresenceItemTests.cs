@@ -17,7 +17,7 @@ using Presence = PresenceItem.PresenceItem;
 namespace Tests
 {
 	/// <summary>
-	/// The presence item (jobs 7 to 10) on real dictionaries, one per user, holding the keys the
+	/// The presence item on real dictionaries, one per user, holding the keys the
 	/// model writes: people, places with colour and members, and one presence item per member.
 	/// </summary>
 	public class PresenceItemTests : IDisposable
