@@ -91,8 +91,7 @@ namespace CbModel
 			contactSub.Enabled = true;
 			// Subscribes to every entry under the owner's users branch whose value equals this
 			// list's key, so each contact filed under this list raises Notified.
-			string pattern = owner.Key+"/users/?|value is `"+key+"`";
-			contactSub.Pattern = pattern;
+			contactSub.Pattern = owner.Key+"/users/?|value is `"+key+"`";
 			contactSub.Dictionary = sd;
 			// Properties are set between BeginInit and EndInit so the subscription starts once
 			// with the full pattern and dictionary.
@@ -110,8 +109,7 @@ namespace CbModel
 		{
 			// The contact entry path is the owner key followed by the person key, and its value is
 			// this list's key; that value is what the Activate pattern matches on.
-			string personKey = owner.Key+person.Key;
-			sd[personKey] = Key;
+			sd[owner.Key+person.Key] = Key;
 		}
 
 		public void RemoveContact(Person person)
@@ -126,8 +124,7 @@ namespace CbModel
 			// Activated.
 			if ( e.Reason != SubscriptionNotification.Removed )
 			{
-				ContactListEventArgs args = new ContactListEventArgs(this);
-				OnActivate(args);
+				OnActivate(new ContactListEventArgs(this));
 			}
 		}
 
@@ -137,8 +134,7 @@ namespace CbModel
 			// The notified path starts with the owner key, so cutting that many characters leaves
 			// the contact's person key.
 			int userKeyOffset = mainModel.Owner.Key.Length;
-			string partialKey = e.Path;
-			string contactKey = partialKey.Substring(userKeyOffset);
+			string contactKey = e.Path.Substring(userKeyOffset);
 
 			// A listed contact is the person activated when it was added; only a new one is made.
 			Person p = contacts.Contains(contactKey) ? (Person)contacts[contactKey] : new Person(sd, mainModel, contactKey);

@@ -49,7 +49,7 @@ namespace CbModel
 			this.startTmr = new Timer();
 			this.startTmr.Enabled = false;
 			this.startTmr.Tick +=
-				new EventHandler(this.tooltipTmr_Tick);
+				new EventHandler(this.startTmr_Tick);
 
 			this.sd = sd;
 			this.owner = owner;
@@ -93,8 +93,7 @@ namespace CbModel
 				// and Invoke throws.
 				ConstructorInfo ci = itemType.GetConstructor(Type.EmptyTypes);
 
-				object o = ci.Invoke(new object[0] {});
-				item = o as IItem;
+				item = ci.Invoke(new object[0] {}) as IItem;
 			}
 			else
 			{
@@ -143,7 +142,7 @@ namespace CbModel
 			ownerKeyToItems[ownerKey] = itemInfos;
 		}
 
-		private void tooltipTmr_Tick(object sender, EventArgs e)
+		private void startTmr_Tick(object sender, EventArgs e)
 		{
 			ArrayList removedOwners = new ArrayList();
 

@@ -500,7 +500,7 @@ namespace CbModel {
             // Set before the items are deleted and the connection closes, so sd_Disconnected
             // treats the close as deliberate and does not retry.
             deliberateStop=true;
-            ArrayList us=new ArrayList();    
+            ArrayList itemsToDelete=new ArrayList();    
             bool condition=true;
             // Iterates through all the places
             foreach (Place p in Places){
@@ -508,7 +508,7 @@ namespace CbModel {
                 foreach (CbModel.Item i in p.Items){
                     condition=true;
                     // Condition of permanent in experiment vs. delete with user exit
-                    if (i.Owner==(Person)owner){
+                    if (i.Owner==owner){
                         // When items are permanent, Chat, Web Page and Sticky items survive the
                         // user's exit; items of any other type are still deleted.
                         if(this.isItemsPermanent){
@@ -527,8 +527,8 @@ namespace CbModel {
                 }
             }
             
-            // us is never filled, so this loop has nothing to delete.
-            foreach(CbModel.Item i in us){
+            // itemsToDelete is never filled, so this loop has nothing to delete.
+            foreach(CbModel.Item i in itemsToDelete){
                 i.Delete();
             }
             
@@ -584,16 +584,14 @@ namespace CbModel {
 				if (!places.Contains(e.Path)) {
 					// Add to our store of places.
 					places.Add(e.Path, p);
-					PlaceEventArgs pe = new PlaceEventArgs(p);
-					OnPlaceAdded(pe);
+					OnPlaceAdded(new PlaceEventArgs(p));
 				}
 			} else if ( SubscriptionNotification.Removed == e.Reason ) {
 				// Find place in places
 				Place p = (Place) places[e.Path];
 				// Delete it.
 				places.Remove(e.Path);
-				PlaceEventArgs pe = new PlaceEventArgs(p);
-				OnPlaceRemoved(pe);
+				OnPlaceRemoved(new PlaceEventArgs(p));
 			}
 		}
 

@@ -252,8 +252,7 @@ namespace CbModel
           // activated for the entry, even if it never finished activating.
           place = TakeActivatedPlace(e.Path, place);
           subscribedPlaceKeys.Remove(place.Key);
-          PlaceEventArgs newe = new PlaceEventArgs(place);
-          OnUnsubscribedPlace(newe);
+          OnUnsubscribedPlace(new PlaceEventArgs(place));
         }
       }
     }
@@ -318,8 +317,7 @@ namespace CbModel
         // null list.
         ContactList contactList = (ContactList)contactLists[e.Path];
         contactLists.Remove(e.Path);
-        ContactListEventArgs newe = new ContactListEventArgs(contactList);
-        OnContactListRemoved(newe);
+        OnContactListRemoved(new ContactListEventArgs(contactList));
       }
     }
 
@@ -334,8 +332,7 @@ namespace CbModel
     /// raises ContactListRemoved.
     /// </summary>
     private void contacts_Activated(object sender, ContactListEventArgs e) {
-        ContactListEventArgs newe = new ContactListEventArgs(e.ContactList);
-        OnContactListAdded(newe);
+        OnContactListAdded(new ContactListEventArgs(e.ContactList));
     }
 
 
@@ -378,8 +375,7 @@ namespace CbModel
           // The place activated for the invitation stops, with its question timers.
           place = TakeActivatedPlace(e.Path, place);
           place.DeActivate();
-          PlaceEventArgs newe = new PlaceEventArgs(place);
-          OnUninvitedPlace(newe);
+          OnUninvitedPlace(new PlaceEventArgs(place));
         }
       }
     }

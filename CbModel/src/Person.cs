@@ -266,8 +266,7 @@ namespace CbModel {
 		}
 
 		private void nameChange_Notified(object sender, SubscriptionEventArgs e) {
-			EventArgs ee = new EventArgs();
-			OnNameChanged(ee);
+			OnNameChanged(new EventArgs());
 		}
 
 		/// <summary>
@@ -275,16 +274,16 @@ namespace CbModel {
 		/// more than once.
 		/// </summary>
 		protected virtual void CheckActive() {
-			bool a = false;
+			bool active = false;
 
 			if (nameChangeActive && statusChangeActive) {
 				// Outside contacts mode, presence is not needed to count as active.
 				if (presenceActive || (! mainModel.ContactsMode)) {
-					a = true;
+					active = true;
 				}
 			}
 
-			if (a) {
+			if (active) {
 				OnActivated(new PersonEventArgs(this));
 			}
 		}
@@ -309,8 +308,7 @@ namespace CbModel {
 
 		private void statusChange_Notified(object sender, SubscriptionEventArgs e) {
 			if (SubscriptionNotification.Added == e.Reason || SubscriptionNotification.Removed == e.Reason) {
-				PersonEventArgs s = new PersonEventArgs(this);
-				OnStatusChanged(s);
+				OnStatusChanged(new PersonEventArgs(this));
 			}
 		}
 
@@ -355,8 +353,7 @@ namespace CbModel {
 		}
 
 		private void presence_Notified(object sender, SubscriptionEventArgs e) {
-			PersonEventArgs args = new PersonEventArgs(this);
-			OnPresenceChanged(args);
+			OnPresenceChanged(new PersonEventArgs(this));
 		}
 
 		public Item GetPresenceForOwner() {

@@ -462,11 +462,10 @@ namespace CbModel
         {
             this.aQuestions = new System.Collections.ArrayList();
 
-            //Setup reading from datalog.txt file
-            string filename = this.mainModel.filename;
+            //Setup reading from questions.txt file
             // The StreamReader is opened outside the try, so a missing or unreadable file throws
             // out of Activate. It is closed once read.
-            StreamReader oFile = new StreamReader(filename);
+            StreamReader oFile = new StreamReader(this.mainModel.filename);
 
             string line;
 
@@ -655,8 +654,7 @@ namespace CbModel
 
             foreach (string key in toActivate)
             {
-                Item tempItem = new Item(sd, mainModel, key);
-                items.Add(key, tempItem);
+                items.Add(key, new Item(sd, mainModel, key));
             }
         }
 
@@ -840,16 +838,16 @@ namespace CbModel
             // Paths are collected first and removed afterwards, so the dictionary is not changed
             // while it is being enumerated. Every member entry holding this person key is removed,
             // including duplicates.
-            ArrayList arrayScratch = new ArrayList();
+            ArrayList memberPaths = new ArrayList();
             foreach (SharedDictionary.Entry entry in (sd[key + "/member/?"] as IEnumerable))
             {
                 if ((string)entry.Value == person.Key)
                 {
-                    arrayScratch.Add(entry.Path);
+                    memberPaths.Add(entry.Path);
                 }
             }
 
-            foreach (string remove in arrayScratch)
+            foreach (string remove in memberPaths)
             {
                 sd.Remove(remove);
                 if (sd.Contains(remove + "/focus"))
@@ -914,8 +912,7 @@ namespace CbModel
                     if (!items.Contains(e.Path))
                     {
                         items.Add(e.Path, item);
-                        ItemEventArgs args = new ItemEventArgs(item);
-                        OnItemAdded(args);
+                        OnItemAdded(new ItemEventArgs(item));
                     }
                 }
             }
@@ -943,8 +940,7 @@ namespace CbModel
                     }
                     items.Remove(e.Path);
 
-                    ItemEventArgs args = new ItemEventArgs(item);
-                    OnItemRemoved(args);
+                    OnItemRemoved(new ItemEventArgs(item));
                 }
             }
         }
@@ -1061,14 +1057,13 @@ namespace CbModel
                 }
                 else
                 {
-                    PersonEventArgs args = new PersonEventArgs(person);
-                    person_Activated(null, args);
+                    person_Activated(null, new PersonEventArgs(person));
                 }
             }
             else if (SubscriptionNotification.Removed == e.Reason
                 && people.Contains((string)e.PreviousValue))
             {
-                Person person = (Person)people[(string)e.PreviousValue];
+                Person person = (Person)people[e.PreviousValue];
 
                 bool deleteItem = true;
                 // Only when the local owner leaves are that owner's items deleted. With
@@ -1097,9 +1092,8 @@ namespace CbModel
                     }
                 }
 
-                people.Remove((string)e.PreviousValue);
-                PersonEventArgs args = new PersonEventArgs(person);
-                OnPersonUnsubscribed(args);
+                people.Remove(e.PreviousValue);
+                OnPersonUnsubscribed(new PersonEventArgs(person));
             }
         }
 
@@ -1219,8 +1213,7 @@ namespace CbModel
 
                 if (Active == true)
                 {
-                    PlaceEventArgs args = new PlaceEventArgs(this);
-                    OnActivate(args);
+                    OnActivate(new PlaceEventArgs(this));
                 }
             }
         }
@@ -1238,8 +1231,7 @@ namespace CbModel
 
                 if (Active == true)
                 {
-                    PlaceEventArgs args = new PlaceEventArgs(this);
-                    OnActivate(args);
+                    OnActivate(new PlaceEventArgs(this));
                 }
             }
         }
@@ -1254,8 +1246,7 @@ namespace CbModel
                 // exist, so a place with no name entry never fires Activated from here.
                 if (Active == true && sd.Contains(Key))
                 {
-                    PlaceEventArgs args = new PlaceEventArgs(this);
-                    OnActivate(args);
+                    OnActivate(new PlaceEventArgs(this));
                 }
             }
         }
@@ -1291,7 +1282,7 @@ namespace CbModel
                 // rest. This only equals the tile_events pattern from Activate when Key itself
                 // starts with an 8-character "/places/" prefix.
                 string idPath = this.Key.Substring(8);
-                string temp = "/places/" + idPath + "/tile_events";
+                string tileEventsPath = "/places/" + idPath + "/tile_events";
 
                 Map itemFeedback = new Map();
                 // The tile map always has "open" set to "true". itemTileEventChange_Notified only
@@ -1302,7 +1293,7 @@ namespace CbModel
                 itemFeedback.Add("id", itemID);
                 itemFeedback.Add("person", itemOwnerName);
                 itemFeedback.Add("personid", itemOwnerKey);
-                sd[temp] = itemFeedback;
+                sd[tileEventsPath] = itemFeedback;
             }
             catch (Exception e)
             {
@@ -1365,9 +1356,9 @@ namespace CbModel
                         // Verify if this is me
                         if (this.sd.Contains(infoId) == true)
                         {
-                            Map idOwner = this.sd[infoId] as Map;
+                            Map presenceMap = this.sd[infoId] as Map;
 
-                            string ownerPresence = idOwner["owner"] as string;
+                            string ownerPresence = presenceMap["owner"] as string;
 
                             // For a presence, the item's owner key becomes "yourself" for the
                             // local user, or else the name stored at that owner's key.
@@ -1508,17 +1499,17 @@ namespace CbModel
                     // The path must contain "/users". If it does not, IndexOf returns -1 and
                     // Substring throws. Everything before that marker is used as the place key,
                     // and the place name is read from that key.
-                    string temp = e.Path.Substring(0, e.Path.IndexOf("/users"));
-                    string placeName = this.sd[temp] as string;
+                    string placeKey = e.Path.Substring(0, e.Path.IndexOf("/users"));
+                    string placeName = this.sd[placeKey] as string;
 
-                    string temp2 = sd[e.Path].ToString();
+                    string focusValue = sd[e.Path].ToString();
 
                     // Ignore the default value
-                    if (temp2 != "999")
+                    if (focusValue != "999")
                     {
                         if (mainModel.isDirectQuestions == true)
                         {
-                            question = "Why have changed focus of place " + placeName + " to " + temp2.ToString() + "?";
+                            question = "Why have changed focus of place " + placeName + " to " + focusValue.ToString() + "?";
                         }
                         else
                         {
@@ -1575,7 +1566,7 @@ namespace CbModel
                     Map tempMap = this.sd[e.Path] as Map;
 
                     string master = tempMap["master"] as string;
-                    string feed = tempMap["focus"].ToString();
+                    string focusValue = tempMap["focus"].ToString();
 
                     string ownerkey = tempMap["personid"] as string;
                     string owner = tempMap["person"] as string;
@@ -1597,7 +1588,7 @@ namespace CbModel
 
                             if (mainModel.isDirectQuestions == true)
                             {
-                                question = "Why have you changed the focus of " + ownerItemType + " to " + feed.ToString() + "?";
+                                question = "Why have you changed the focus of " + ownerItemType + " to " + focusValue.ToString() + "?";
                             }
                             else
                             {
@@ -1626,7 +1617,7 @@ namespace CbModel
 
                             if (mainModel.isDirectQuestions == true)
                             {
-                                question = "Why have you changed the focus of " + ownerItemType + " to " + feed.ToString() + "?";
+                                question = "Why have you changed the focus of " + ownerItemType + " to " + focusValue.ToString() + "?";
                             }
                             else
                             {
@@ -1644,7 +1635,7 @@ namespace CbModel
                     {
                         if (mainModel.isDirectQuestions == true)
                         {
-                            question = "Have you noticed that " + owner + " has changed your focus to " + feed.ToString() + "?";
+                            question = "Have you noticed that " + owner + " has changed your focus to " + focusValue.ToString() + "?";
                         }
                         else
                         {
@@ -1947,9 +1938,9 @@ namespace CbModel
                     string photoSender = tempMap["sender"] as string;
                     // The sender is compared by display name. Two users with the same name would
                     // both be treated as the sender.
-                    string nameRef = this.sd[mainModel.Owner.Key.ToString()] as string;
+                    string ownerName = this.sd[mainModel.Owner.Key.ToString()] as string;
 
-                    if (nameRef == photoSender)
+                    if (ownerName == photoSender)
                     {
                         if (mainModel.isDirectQuestions == true)
                         {

@@ -49,40 +49,40 @@ namespace CbModel
             // CreateSubKey opens the key or creates it on first run, so the reads below return
             // null rather than failing when nothing was saved.
             rkey = rkey.CreateSubKey(registryRoot);
-            string sLoc;
+            string storedValue;
             
             // Each missing value falls back to a default that replaces the designer text set in
             // InitializeComponent.
-            sLoc = (string)rkey.GetValue("email");
-            if (sLoc == null)
+            storedValue = (string)rkey.GetValue("email");
+            if (storedValue == null)
             {
                 emailText.Text = "guest@anonymous.com";
             }
             else
             {
-                emailText.Text = sLoc;
+                emailText.Text = storedValue;
             }
   
-            sLoc = (string)rkey.GetValue("displayName");
-            if (sLoc == null)
+            storedValue = (string)rkey.GetValue("displayName");
+            if (storedValue == null)
             {
                 nameText.Text = "anonymous";
             }
             else
             {
-                nameText.Text = sLoc;
+                nameText.Text = storedValue;
             }
 
             // The flag is stored as the string "true" or "false"; anything other than exactly
             // "true" unchecks the box, while a missing value checks it.
-            sLoc = (string)rkey.GetValue("cameraAvailable");
-            if (sLoc == null)
+            storedValue = (string)rkey.GetValue("cameraAvailable");
+            if (storedValue == null)
             {
                 cameraCheckBox.Checked = true;
             }
             else
             {
-                if (sLoc == "true")
+                if (storedValue == "true")
                 {
                     cameraCheckBox.Checked = true;
                 }
@@ -92,25 +92,25 @@ namespace CbModel
                 }
             }
 
-            sLoc = (string)rkey.GetValue("serverLocation");
-            if (sLoc == null)
+            storedValue = (string)rkey.GetValue("serverLocation");
+            if (storedValue == null)
             {
                 locationText.Text = "presence.example";
             }
             else
             {
-                locationText.Text = sLoc;
+                locationText.Text = storedValue;
             }
 
             // Despite the name, this value is the port appended after the colon in ServerName.
-            sLoc = (string)rkey.GetValue("serverName");
-            if (sLoc == null)
+            storedValue = (string)rkey.GetValue("serverName");
+            if (storedValue == null)
             {
                 serverNameText.Text = "23";
             }
             else
             {
-                serverNameText.Text = sLoc;
+                serverNameText.Text = storedValue;
             }
 
             // Set after InitializeComponent so it replaces the designer caption.
@@ -364,8 +364,7 @@ namespace CbModel
         {
             get
             {
-                string server = "tcp://" + locationText.Text + ":" + serverNameText.Text;
-                return server;
+                return "tcp://" + locationText.Text + ":" + serverNameText.Text;
             }
         }
 
