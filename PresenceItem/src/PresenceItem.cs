@@ -480,12 +480,12 @@ namespace PresenceItem
 			// photo into 152x132 gives ratio 0.75 and height 114, which is below 132, so 152x114.
 			// A 240x320 photo gives ratio 1.333 and height 202, which is too tall, so it becomes
 			// 99x132.
-			float ratio = (float)p.Height / (float)p.Width;
-			int frameXwithRatio = (int)(size.Width * ratio);
+			float ratio = (float)p.Height / p.Width;
+			int scaledHeight = (int)(size.Width * ratio);
 
-			if (frameXwithRatio < size.Height)
+			if (scaledHeight < size.Height)
 			{
-				p.Resize (size.Width, frameXwithRatio, true);
+				p.Resize (size.Width, scaledHeight, true);
 			}
 			else
 			{
@@ -575,31 +575,31 @@ namespace PresenceItem
 		{
 			get
 			{
-				int val1;
+				int currentUserNimbus;
 
 				if ((sd != null) && (sd.Contains (currentUserNimbusPath)))
 				{
-					val1 = (int)sd [currentUserNimbusPath];
+					currentUserNimbus = (int)sd [currentUserNimbusPath];
 				}
 				else
 				{
-					val1 = 100;
+					currentUserNimbus = 100;
 				}
 
-				int val2;
+				int ownerFocus;
 
 				if ((sd != null) && (sd.Contains (ownerFocusPath)))
 				{
-					val2 = (int)sd [ownerFocusPath];
+					ownerFocus = (int)sd [ownerFocusPath];
 				}
 				else
 				{
-					val2 = 100;
+					ownerFocus = 100;
 				}
 
 				// Percentages multiply. With nimbus 80 and focus 50, this gives (50/100)*80 = 40.
 				// A missing key counts as 100, so with neither key stored the result is 100.
-				return (int)((val2 / 100f) * val1);
+				return (int)((ownerFocus / 100f) * currentUserNimbus);
 			}
 		}
 
@@ -1091,8 +1091,7 @@ namespace PresenceItem
 			{
 				// The count of viewers drives the big camera. Zero stops it. Any other value
 				// starts it, but only while the owner allows big video.
-				int nval = (int)e.Value;
-				if (nval == 0)
+				if ((int)e.Value == 0)
 				{
 					StopBigVideo ();
 				}
@@ -1158,8 +1157,7 @@ namespace PresenceItem
 
 			// ItemChanged is raised even for a revoked key, so the sidebar relayouts when the
 			// status disappears.
-			ChangeEventArgs cae = new ChangeEventArgs (30);
-			OnItemChanged (cae);
+			OnItemChanged (new ChangeEventArgs (30));
 		}
 
 		public event EventHandler StatusChanged;
@@ -1183,8 +1181,7 @@ namespace PresenceItem
 				OnPictureChanged (new EventArgs ());
 			}
 
-			ChangeEventArgs cae = new ChangeEventArgs (60);
-			OnItemChanged (cae);
+			OnItemChanged (new ChangeEventArgs (60));
 		}
 
 		public event EventHandler PictureChanged;
@@ -1208,8 +1205,7 @@ namespace PresenceItem
 				OnMessageChanged (new EventArgs ());
 			}
 
-			ChangeEventArgs cae = new ChangeEventArgs (40);
-			OnItemChanged (cae);
+			OnItemChanged (new ChangeEventArgs (40));
 		}
 
 		public event EventHandler MessageChanged;

@@ -224,7 +224,7 @@ namespace PresenceItem
                 // Awareness is the product of nimbus and focus as percentages, never below 5:
                 // nimbus 80 and focus 50 give 40, and both at 100 give 100. The floor keeps the
                 // tile at least 5 pixels tall.
-                int awareness = (int)((float)Nimbus * (float)UserFocus / 100.0f);
+                int awareness = (int)((float)Nimbus * UserFocus / 100.0f);
                 if ( awareness < 5 )
                 {
                     awareness = 5;
@@ -487,12 +487,12 @@ namespace PresenceItem
 
             try
             {
-                int ownerAwareness = (int)presence.OwnerAwareness;
-                int awarenessTextboxWidth = nameLbl.Width;
+                int ownerAwareness = presence.OwnerAwareness;
+                int nameLabelWidth = nameLbl.Width;
 
                 // The overlay's width is the owner's awareness as a share of the name label. For
                 // example, 50 on a 150-pixel label gives 75 pixels.
-                int awarenessTextWidth = (int)( ( ownerAwareness / 100f ) * awarenessTextboxWidth );
+                int awarenessTextWidth = (int)( ( ownerAwareness / 100f ) * nameLabelWidth );
                 ownerAwarenessLbl.Width = awarenessTextWidth;
             }
             catch ( Exception )

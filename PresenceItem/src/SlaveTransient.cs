@@ -419,7 +419,7 @@ namespace PresenceItem
 			int totalWidth = this.nameLbl.Width + this.statusLbl.Width;
 
 			// Calculate how wide the owner awareness bar should be in pixels.
-			int width = (int)(((float)this.presence.OwnerAwareness / (float)100) * totalWidth);
+			int width = (int)(((float)this.presence.OwnerAwareness / 100) * totalWidth);
 
 			// If the owner awareness is extending past the nameLbl, we need to use the secondary setup.
 			if (width > this.nameLbl.Width)
