@@ -811,9 +811,7 @@ namespace DesktopItem {
 				return Image.FromHbitmap( p.Hbitmap );
 			}
 			else {
-				Type type = typeof( Desktop );
-				Stream stream = type.Assembly.GetManifestResourceStream( "DesktopItem.DefaultDesktop.png" );
-				return Image.FromStream( stream );
+				return Image.FromStream( typeof( Desktop ).Assembly.GetManifestResourceStream( "DesktopItem.DefaultDesktop.png" ) );
 			}
 		}
 
@@ -826,9 +824,7 @@ namespace DesktopItem {
 					return Image.FromHbitmap( p.Hbitmap );
 				}
 				else {
-					Type type = typeof( Desktop );
-					Stream stream = type.Assembly.GetManifestResourceStream( "DesktopItem.DefaultDesktop.png" );
-					return Image.FromStream( stream );
+					return Image.FromStream( typeof( Desktop ).Assembly.GetManifestResourceStream( "DesktopItem.DefaultDesktop.png" ) );
 				}
 			}
 			else {
@@ -840,9 +836,7 @@ namespace DesktopItem {
 					return Image.FromHbitmap( p.Hbitmap );
 				}
 				catch ( Exception ) {
-					Type type = typeof( Desktop );
-					Stream stream = type.Assembly.GetManifestResourceStream( "DesktopItem.DefaultDesktop.png" );
-					return Image.FromStream( stream );
+					return Image.FromStream( typeof( Desktop ).Assembly.GetManifestResourceStream( "DesktopItem.DefaultDesktop.png" ) );
 				}
 			}
 		}

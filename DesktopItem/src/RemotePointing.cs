@@ -180,8 +180,8 @@ namespace DesktopItem
             float mscale = 1f - rscale;
             float dmscale = mscale / 10f;
 
-            int w = (int)((float)bigImageSize.Width * (rscale + maxZoomLevel * dmscale));
-            int h = (int)((float)bigImageSize.Height * (rscale + maxZoomLevel * dmscale));
+            int w = (int)(bigImageSize.Width * (rscale + maxZoomLevel * dmscale));
+            int h = (int)(bigImageSize.Height * (rscale + maxZoomLevel * dmscale));
 
             // The window grows or shrinks by the same amount as the picture, so the chat panel and
             // the label keep their places relative to it.

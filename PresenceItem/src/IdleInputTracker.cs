@@ -18,7 +18,7 @@ namespace PresenceItem {
 		private static extern bool GetLastInputInfo(ref LASTINPUTINFO lii);
 		[System.Runtime.InteropServices.DllImport("kernel32", EntryPoint="GetTickCount")]
 		private static extern uint GetTickCount();
-		private System.Windows.Forms.Timer timer1;
+		private System.Windows.Forms.Timer pollTimer;
 		private int triggerTime = 300000;
 		/// <summary>
 		/// True while InputIdle has been raised without a matching InputActive, so each event fires
@@ -34,12 +34,12 @@ namespace PresenceItem {
 			triggerTime = timeout;
 			// A Windows Forms timer raises Tick on the thread running the message loop, so both
 			// events are raised there.
-			timer1 = new System.Windows.Forms.Timer();
-			timer1.Interval=tickInterval;
-			timer1.Tick+=new System.EventHandler(timer1_Tick);
-			timer1.Enabled = true;
+			pollTimer = new System.Windows.Forms.Timer();
+			pollTimer.Interval=tickInterval;
+			pollTimer.Tick+=new System.EventHandler(pollTimer_Tick);
+			pollTimer.Enabled = true;
 		}
-		private void timer1_Tick(object sender, System.EventArgs e) {
+		private void pollTimer_Tick(object sender, System.EventArgs e) {
 			TimeSpan ts = IdleTime;
 
 			// Detection lags by up to one tick. With a 1000 ms tick and 300000 ms timeout,
@@ -118,10 +118,10 @@ namespace PresenceItem {
 		 System.ComponentModel.Description("Gets or sets a value that determines if this tracker is active.")]
 		public bool Enabled {
 			get {
-				return timer1.Enabled;
+				return pollTimer.Enabled;
 			}
 			set {
-				timer1.Enabled = value;
+				pollTimer.Enabled = value;
 			}
 		}
 	}
